@@ -1,0 +1,13 @@
+using System.Runtime.CompilerServices;
+
+namespace VeilBasic;
+
+public enum Cover
+{
+    None,
+    Hidden,
+    Loading,
+    Offline,
+    RuntimeMissing,
+    StartFailed,
+}
