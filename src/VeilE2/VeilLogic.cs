@@ -131,12 +131,6 @@ public sealed class VeilSettings
         double.IsFinite(value) ? Math.Clamp(value, 0, 1) : fallback;
 }
 
-/// <summary>
-/// What one press of the close box means, given what the settings say about
-/// leaving the app running and whether an icon is left to get it back.
-/// </summary>
-public enum CloseAction { Quit, Minimize, HideToTray }
-
 public static class CloseBehavior
 {
     public static CloseAction Decide(bool keepRunning, bool trayIcon) =>

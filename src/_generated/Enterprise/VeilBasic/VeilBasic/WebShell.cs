@@ -23,20 +23,6 @@ public enum LoadState
     StartFailed,
 }
 
-/// <summary>
-/// Which cover the form is showing.
-/// </summary>
-public enum CoverMode
-{
-    None,
-    Hidden,
-    Loading,
-    Offline,
-    RuntimeMissing,
-    StartFailed,
-    Minimized,
-}
-
 /// <summary>What a keyboard gesture decided about the cursor.</summary>
 public enum KeyboardMove
 {
@@ -54,18 +40,4 @@ public enum LinkAction
     OpenInBrowser,
     SaveFile,
     Ignore,
-}
-
-/// <summary>What a keyboard shortcut asks the form to do.</summary>
-public enum ShortcutAction
-{
-    None,
-    TogglePrivacy,
-    CoverNow,
-    Settings,
-    Reload,
-    ActualSize,
-    ZoomIn,
-    ZoomOut,
-    FullScreen,
 }
