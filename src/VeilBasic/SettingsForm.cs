@@ -488,7 +488,7 @@ internal sealed class SettingsForm : Form
   {
     mods = 0;
     vk = 0;
-    foreach (var part in text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+    foreach (var part in text.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0))
     {
       var key = part.ToUpperInvariant();
       if (key is "CTRL" or "CONTROL") mods |= 2;
@@ -539,7 +539,7 @@ internal sealed class SettingsForm : Form
         Changed();
       }));
     panel.Controls.Add(Choice("Gradient", Themes.Gradients.Select(g => g.Id).ToList(),
-      id => Themes.Gradients.First(g => g.Id == id).Name, _s.WallpaperGradient,
+      id => Themes.Gradients.First(g => g.Id == id).Title, _s.WallpaperGradient,
       v =>
       {
         _s.WallpaperGradient = v;

@@ -27,7 +27,7 @@ internal sealed class ToastBar : Panel
         _timer = new Timer { Interval = 4_500 };
 
         AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowOnly;
+        AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Padding = new Padding(16, 10, 16, 10);
         Visible = false;
         SetStyle(ControlStyles.Selectable, false);
@@ -35,7 +35,8 @@ internal sealed class ToastBar : Panel
         FlowLayoutPanel row = new()
         {
             AutoSize = true,
-            AutoSizeMode = AutoSizeMode.GrowOnly,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink,
+            Location = new Point(Padding.Left, Padding.Top),
             WrapContents = false,
             FlowDirection = FlowDirection.LeftToRight,
             Margin = Padding.Empty,
@@ -104,6 +105,13 @@ internal sealed class ToastBar : Panel
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);
+        PlaceInParent();
+    }
+
+    // Mono's X11 driver reports the first showing at the place the window was made, undoing PlaceInParent.
+    protected override void OnLocationChanged(EventArgs e)
+    {
+        base.OnLocationChanged(e);
         PlaceInParent();
     }
 

@@ -192,7 +192,7 @@ internal sealed class CoverPanel : Panel
         TableLayoutPanel sheet = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
         sheet.ColumnStyles.Add(new(SizeType.Percent, 100));
         sheet.RowStyles.Add(new(SizeType.Percent, 12f));
-        sheet.RowStyles.Add(new(SizeType.Auto));
+        sheet.RowStyles.Add(new(SizeType.AutoSize));
         sheet.RowStyles.Add(new(SizeType.Percent, 12f));
         foreach (Control c in new Control[] { _art, _title, _message, _progress, _note, _primary, _secondary })
         {
