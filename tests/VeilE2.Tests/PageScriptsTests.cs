@@ -1,0 +1,43 @@
+using System.IO;
+
+namespace VeilE2.Tests;
+
+// The page files are embedded under the names the C# asks for, and privacy.js keeps the places its settings go.
+public class PageScriptsTests
+{
+    private static string Resource(string name)
+    {
+        using var stream = typeof(PrivacyScripts).Assembly.GetManifestResourceStream(name);
+        Assert.True(stream != null, name + " is not embedded");
+        using var reader = new StreamReader(stream!);
+        return reader.ReadToEnd();
+    }
+
+    [Theory]
+    [InlineData("web.bridge.js", "window.__veilBridge")]
+    [InlineData("web.privacy.js", "window.__veil =")]
+    [InlineData("web.privacy.css", "--veil-blur")]
+    [InlineData("web.desk.js", "window.__veilDesk")]
+    [InlineData("web.e2-core.js", "window.__veilE2 =")]
+    [InlineData("web.e2-hide.js", "window.__veilE2Hide")]
+    [InlineData("web.e2-chat.js", "e2-media-chunk")]
+    [InlineData("web.e2-licence.js", "window.SOLTEBEXLicence")]
+    public void Each_page_file_is_embedded_under_its_name(string name, string defines) =>
+        Assert.Contains(defines, Resource(name));
+
+    [Fact]
+    public void The_document_start_scripts_carry_the_filled_in_privacy_layer()
+    {
+        var settings = new VeilSettings();
+        var scripts = PrivacyScripts.DocumentStartScripts(Resource("web.bridge.js"), Resource("web.privacy.js"),
+            Resource("web.privacy.css"), settings, "#123456");
+        var privacy = scripts[2];
+        Assert.DoesNotContain(PrivacyScripts.ConfigMarker, privacy);
+        Assert.DoesNotContain(PrivacyScripts.CssMarker, privacy);
+        Assert.DoesNotContain(PrivacyScripts.WallMarker, privacy);
+        Assert.Contains("\"hiddenSalt\"", privacy);
+        Assert.Contains("\"#123456\"", privacy);
+        Assert.Contains("window.__veilBridge", scripts[1]);
+        Assert.StartsWith("if (window === window.top", privacy);
+    }
+}
