@@ -1,0 +1,26 @@
+using System.Diagnostics;
+
+namespace VeilBasic;
+
+/// <summary>Opens a link in the user's own browser or mail program.</summary>
+internal static class Links
+{
+    /// <summary>Only web and mail links are handed on; any other scheme could start a program.</summary>
+    public static void OpenExternally(string uri, IWin32Window? owner)
+    {
+        if (!Uri.TryCreate(uri, UriKind.Absolute, out var u) || u.Scheme is not ("http" or "https" or "mailto")) return;
+        try
+        {
+            // Windows opens a link through the shell; elsewhere (Mono) the desktop's xdg-open does.
+            var info = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", "\"" + u.AbsoluteUri + "\"") { UseShellExecute = false };
+            using var process = Process.Start(info);
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
+        {
+            MessageBox.Show(owner, L.T("Veil E2 couldn't open the link in your browser."), Program.Product.DisplayName,
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+}
