@@ -1,0 +1,180 @@
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.Web.WebView2.Core;
+using Windows.Security.Credentials.UI;
+
+namespace VeilE2.Tests;
+
+/// <summary>The main window as Program joins it: the settings file, the language, MainForm shown, the page loaded.</summary>
+internal sealed class App : IDisposable
+{
+    public readonly VeilSettings Settings;
+    public readonly MainForm Main;
+
+    public App(Action<VeilSettings>? before = null, bool load = true, bool fresh = true)
+    {
+        var file = Path.Combine(Harness.Root, "data", "VeilE2", "settings.json");   // in the test run's data folder
+        if (fresh && File.Exists(file)) File.Delete(file);
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        Resources.Open = name => typeof(Resources).Assembly.GetManifestResourceStream(name);
+        Settings = Program.LoadSettings();
+        Settings.LockDefaultApplied = true;
+        before?.Invoke(Settings);
+        L.Language = Settings.Language;
+        Main = new MainForm(Settings);
+        Main.Show();
+        if (load) Harness.Until(() => Main.State.Load == LoadState.Ready);
+    }
+
+    public CoreWebView2 Core => Main.Web.View.CoreWebView2;
+    public PrivacyState State => Main.State;
+    public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Main);
+    public object Call(string method, params object[] args) =>
+        typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(Main, args);
+    public bool Key(Keys keys) { var m = new Message(); return (bool)Call("ProcessCmdKey", m, keys); }
+    public void Post(object message) => Core.DeliverWebMessage(Harness.WhatsApp, JsonSerializer.Serialize(message));
+    public string Toast => All(Main).OfType<ToastBar>().Single() is { Visible: true } t ? string.Join(" ", All(t).OfType<Label>().Where(l => l.Visible).Select(l => l.Text)) : "";
+    public CoverMode Cover => All(Main).OfType<CoverPanel>().Single().Mode;
+    public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => All(k).Prepend(k));
+    public static Form? Open<TForm>() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is TForm && f.Visible);
+
+    public void Dispose()
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != Main).ToList()) f.Dispose();
+        Main.Quit();
+        Main.Dispose();
+        UserConsentVerifier.Answer = null;
+    }
+}
+
+public class MainFormTests
+{
+    [Fact]
+    public void Start_opens_where_the_placement_says_with_the_loading_cover_then_the_page()
+    {
+        Rectangle closedAt;
+        using (var app = new App(load: false))
+        {
+            var area = Screen.PrimaryScreen.WorkingArea;
+            Assert.Equal(WindowPlacement.Default(new Box(area.X, area.Y, area.Width, area.Height), 1), new Box(app.Main.Left, app.Main.Top, app.Main.Width, app.Main.Height));
+            Assert.Equal(CoverMode.Loading, app.Cover);
+            Harness.Until(() => app.Cover == CoverMode.None);
+            app.Main.Bounds = closedAt = new Rectangle(20, 30, 900, 700);
+        }
+        using (var app = new App(fresh: false))
+            Assert.Equal(closedAt, app.Main.Bounds);
+    }
+
+    [Fact]
+    public void The_cover_buttons_load_again_fetch_the_runtime_and_restart()
+    {
+        using var app = new App();
+        var primary = App.All(app.Main).OfType<CoverPanel>().Single().Controls[0].Controls[0].Controls.OfType<Button>().First();
+        app.State.SetLoad(LoadState.Offline, "No network");
+        Assert.Equal(CoverMode.Offline, app.Cover);
+        primary.PerformClick();
+        Harness.Until(() => app.State.Load == LoadState.Ready);
+        app.State.SetLoad(LoadState.RuntimeMissing);
+        primary.PerformClick();
+        Harness.Until(() => Harness.Opened().Contains(VeilProduct.WebView2RuntimeUrl));
+        var before = app.Main.Web;
+        app.State.SetLoad(LoadState.StartFailed, "broken");
+        primary.PerformClick();
+        Harness.Until(() => app.State.Load == LoadState.Ready);
+        Assert.NotSame(before, app.Main.Web);
+    }
+
+    [Fact]
+    public void Shortcuts_from_the_window_and_the_page_zoom_reload_open_settings_and_go_full_screen()
+    {
+        using var app = new App();
+        Assert.True(app.Key(Keys.Control | Keys.Oemplus));
+        Assert.Equal((1.1, 1.1), (app.Settings.Zoom, app.Main.Web.View.ZoomFactor));
+        Assert.Equal(1.1, Program.LoadSettings().Zoom);
+        app.Key(Keys.Control | Keys.D0);
+        Assert.Equal(1.0, app.Main.Web.View.ZoomFactor);
+        // The page's own key presses reach the same shortcuts.
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(app.Main.Web.View, [new KeyEventArgs(Keys.F11)]);
+        Assert.Equal(FormBorderStyle.None, app.Main.FormBorderStyle);
+        app.Key(Keys.F11);
+        Assert.Equal(FormBorderStyle.Sizable, app.Main.FormBorderStyle);
+        app.Key(Keys.Control | Keys.Oemcomma);
+        app.Key(Keys.Control | Keys.Oemcomma);
+        Assert.Single(Application.OpenForms.OfType<SettingsForm>());
+        Assert.False(app.Key(Keys.Control | Keys.Alt | Keys.P));
+    }
+
+    [Fact]
+    public void The_settings_window_changes_the_setting_and_the_window()
+    {
+        using var app = new App();
+        app.Key(Keys.Control | Keys.Oemcomma);
+        var settings = App.Open<SettingsForm>()!;
+        App.All(settings).OfType<TrackBar>().Single(t => t.Minimum == 14).Value = 24;
+        Assert.Equal((1.2, 1.2), (app.Settings.Zoom, app.Main.Web.View.ZoomFactor));
+        App.All(settings).OfType<CheckBox>().Single(c => c.Text == "Show Veil E2 in the notification area").Checked = false;
+        Assert.False(app.Get<NotifyIcon>("_tray").Visible);
+        Assert.False(Program.LoadSettings().TrayIcon);
+        App.All(settings).OfType<CheckBox>().Single(c => c.Text.StartsWith("Show unread")).Checked = false;
+        app.Post(new { type = "badge", count = 4 });
+        Assert.Null(app.Get<string>("_badgeShown"));
+    }
+
+    [Fact]
+    public void Closing_follows_close_behavior_and_quit_always_quits()
+    {
+        using var app = new App();
+        app.Main.Close();
+        Assert.False(app.Main.Visible || app.Main.IsDisposed);
+        Assert.True(app.Settings.KeepRunningTipShown);
+        app.Call("BringForward");
+        app.Settings.TrayIcon = false;
+        app.Main.Close();   // minimized (which Xvfb, with no window manager, can't show)
+        Assert.True(app.Main.Visible);
+        app.Settings.KeepRunning = false;
+        app.Main.Close();
+        Assert.True(app.Main.IsDisposed);
+    }
+
+    [Fact]
+    public void Unread_reaches_the_title_badge_and_tray_and_the_title_is_the_fallback()
+    {
+        using var app = new App();
+        app.Core.SetDocumentTitle("(2) WhatsApp");
+        Harness.Until(() => app.Main.Text == "Veil E2 — 2 unread");
+        app.Post(new { type = "badge", count = 7 });
+        Assert.Equal(("Veil E2 — 7 unread", "7"), (app.Get<NotifyIcon>("_tray").Text, app.Get<string>("_badgeShown")));
+        app.Core.SetDocumentTitle("(1) WhatsApp");   // the page's own count wins once it has spoken
+        Application.DoEvents();
+        Assert.Equal("Veil E2 — 7 unread", app.Main.Text);
+    }
+
+    [Fact]
+    public void Downloads_and_document_pdfs_are_told_in_toasts()
+    {
+        using var app = new App();
+        app.Core.DeliverDownload("notes.txt", "text/plain", [1, 2]);
+        Harness.Until(() => app.Toast.StartsWith("Saved to Veil E2 Show in folder"));
+        app.Post(new { type = "pdf-ask" });
+        Assert.Equal("Opening the document…", app.Toast);
+        app.Core.DeliverDownload("doc.pdf", "application/pdf", [1]);
+        Harness.Until(() => app.Core.ExecutedScripts.Contains("window.__veilDesk && window.__veilDesk.closeDocViewer()"));
+        app.Post(new { type = "pdf-fail" });
+        Assert.Equal("The document couldn't be opened", app.Toast);
+    }
+
+    [Fact]
+    public void Menus_show_the_licence_screen_help_and_about()
+    {
+        using var app = new App();
+        app.Post(new { type = "e2-licence-state", id = 1, mode = "trial", days = 2 });
+        Assert.Equal("Licence… (trial, 2 days left)", app.Get<ToolStripMenuItem>("_licenceItem").Text);
+        app.Main.Web.Environment.AnswerScript("SOLTEBEXLicence.show) ?", "\"shown\"");
+        app.Get<ToolStripMenuItem>("_licenceItem").PerformClick();
+        Harness.Until(() => app.Core.ExecutedScripts.Any(s => s.Contains("SOLTEBEXLicence.show")));
+        var help = app.Main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Last().DropDownItems.OfType<ToolStripMenuItem>();
+        help.Single(i => i.Text == "WhatsApp help").PerformClick();
+        Harness.Until(() => Harness.Opened().Contains(VeilProduct.WhatsAppHelpUrl));
+    }
+}
