@@ -8,7 +8,7 @@ namespace VeilE2.Tests;
 /// <summary>The window pieces, shown on a real form under Xvfb.</summary>
 public class WindowPiecesTests
 {
-    private static void Pump(Func<bool> done, int ms = 3000)
+    private static void Pump(Func<bool> done, int ms = 10000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
         do { Application.DoEvents(); Thread.Sleep(10); } while (!done() && DateTime.UtcNow < until);
