@@ -301,6 +301,7 @@ internal sealed class E2Bridge : IDisposable
 
   private async Task<WebView2?> StartTranslatorAsync()
   {
+    await Task.Yield();                               // _translatorStart is set before a failed start clears it
     WebView2? view = null;
     try
     {

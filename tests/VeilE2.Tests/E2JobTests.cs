@@ -62,18 +62,16 @@ public class E2JobTests
     [Fact]
     public void Translation_needs_the_translator_files_then_runs_in_the_hidden_translator_and_its_replies_come_back()
     {
-        using (var h = Trial())
-        {
-            h.Post(new { type = "e2-translate", id = 1, texts = new[] { "Hello" }, to = "ar" });
-            Assert.Equal("{\"id\":1,\"ok\":false,\"error\":\"translator-missing\"}", h.Reply(1));
-        }
+        using var h = Trial();
+        h.Post(new { type = "e2-translate", id = 1, texts = new[] { "Hello" }, to = "ar" });
+        Assert.Equal("{\"id\":1,\"ok\":false,\"error\":\"translator-missing\"}", h.Reply(1));
         var translator = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "translator");
         try
         {
+            // The files placed afterwards are found by the next request.
             Directory.CreateDirectory(Path.Combine(translator, "models"));
             foreach (var file in new[] { "index.html", "transformers.min.js", "models/opus.onnx" })
                 File.WriteAllText(Path.Combine(translator, file), "");
-            using var h = Trial();
             h.Web.Environment.AnswerScript("typeof (window.veilTranslator", "\"function\"");
             h.Post(new { type = "e2-translate", id = 2, texts = new[] { "Hello", "Bye" }, to = "ar" });
             Microsoft.Web.WebView2.Core.CoreWebView2 core = null;
@@ -87,7 +85,7 @@ public class E2JobTests
                 "{\"id\":9,\"type\":\"e2-translate\",\"done\":true,\"ok\":true,\"texts\":[]}",
             ];
             foreach (var answer in answers) core.DeliverWebMessage("https://veil-e2-translator.example/index.html", answer);
-            Assert.Equal(answers.Take(2), h.Replies.Select(r => r.ToJsonString()));
+            Assert.Equal(answers.Take(2), h.Replies.Skip(1).Select(r => r.ToJsonString()));
         }
         finally { Directory.Delete(translator, true); }
     }
