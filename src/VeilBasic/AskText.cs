@@ -23,6 +23,7 @@ internal static class AskText
         form.Controls.Add(column);
         form.AcceptButton = ok;
         form.CancelButton = cancel;
+        L.Translate(form);
         return form.ShowDialog(owner) == DialogResult.OK ? box.Text : null;
     }
 }

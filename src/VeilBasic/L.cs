@@ -36,12 +36,13 @@ internal static class L
 
     /// <summary>
     /// Translates a window's texts, its children's and its list items now, and follows them: a text set later, or a
-    /// child added later, is translated as it comes.
+    /// child added later, is translated as it comes. An Arabic window reads right to left.
     /// </summary>
     public static void Translate(Control c)
     {
         if (!Ar || c is TextBoxBase || Followed.TryGetValue(c, out _)) return;
         Followed.Add(c, c);
+        if (c is Form form) { form.RightToLeft = RightToLeft.Yes; form.RightToLeftLayout = true; }
         Swap(c);
         c.TextChanged += (_, _) => Swap(c);
         c.ControlAdded += (_, e) => Translate(e.Control);

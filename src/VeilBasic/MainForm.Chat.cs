@@ -139,6 +139,7 @@ internal sealed partial class MainForm
         Fill();
         form.Controls.Add(list);
         form.Controls.Add(remove);
+        L.Translate(form);
         form.ShowDialog(this);
     }
 

@@ -31,7 +31,6 @@ internal sealed partial class MainForm : Form
         Icon = _icon;
         AutoScaleMode = AutoScaleMode.Dpi;
         KeyPreview = true;
-        if (L.Ar) { RightToLeft = RightToLeft.Yes; RightToLeftLayout = true; }
         Place();
 
         _cover.PrimaryClicked += CoverPrimary;
@@ -44,6 +43,7 @@ internal sealed partial class MainForm : Form
         MainMenuStrip = _menu;
         BuildTray();
         StartWeb();
+        L.Translate(this);
         ResumeLayout(true);
 
         _state.Changed += (_, _) => ApplyState();
@@ -95,7 +95,7 @@ internal sealed partial class MainForm : Form
             _ => CoverMode.None,
         }, L.T(_state.LoadMessage));
         _web.View.TabStop = !_state.BlocksKeyboard;
-        Text = L.T(_state.WindowTitle(Program.Product.DisplayName));
+        Text = _state.WindowTitle(Program.Product.DisplayName).Replace(" unread", L.T(" unread"));
         _tray.Text = Text.Length > 63 ? Text.Substring(0, 63) : Text;
         _tray.Visible = _settings.TrayIcon;
         ShowBadge(_state.BadgeText);
@@ -209,7 +209,11 @@ internal sealed partial class MainForm : Form
 
     // ---- what the settings window calls --------------------------------
 
-    private void ShowSettings() => SettingsForm.ShowFor(this, _settings);
+    private void ShowSettings()
+    {
+        SettingsForm.ShowFor(this, _settings);
+        foreach (var settings in Application.OpenForms.OfType<SettingsForm>()) L.Translate(settings);
+    }
 
     /// <summary>A setting changed in the settings window: saved, and everything that shows it follows.</summary>
     public void SettingsChangedByUser()

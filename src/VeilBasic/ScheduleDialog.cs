@@ -16,7 +16,6 @@ internal sealed class ScheduleDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        if (L.Ar) { RightToLeft = RightToLeft.Yes; RightToLeftLayout = true; }
         _phone.Text = phone;
         _when.Value = DateTime.Now.AddHours(1);
 
@@ -36,6 +35,7 @@ internal sealed class ScheduleDialog : Form
         Controls.Add(grid);
         AcceptButton = ok;
         CancelButton = cancel;
+        L.Translate(this);
     }
 
     private void Accept()

@@ -177,4 +177,22 @@ public class MainFormTests
         help.Single(i => i.Text == "WhatsApp help").PerformClick();
         Harness.Until(() => Harness.Opened().Contains(VeilProduct.WhatsAppHelpUrl));
     }
+
+    [Fact]
+    public void In_arabic_the_windows_read_right_to_left_and_a_tab_is_found_by_its_english_title()
+    {
+        using var app = new App(s => s.Language = "ar");
+        try
+        {
+            Assert.Equal((RightToLeft.Yes, "الخصوصية"), (app.Main.RightToLeft, app.Main.MainMenuStrip.Items[0].Text));
+            app.State.CoverNow();
+            Assert.Contains("المحتوى مخفي", App.All(app.Main).OfType<CoverPanel>().Single().Controls.Cast<Control>().SelectMany(App.All).Select(c => c.Text));
+            app.Key(Keys.Control | Keys.Oemcomma);
+            var settings = App.Open<SettingsForm>()!;
+            Assert.Equal((RightToLeft.Yes, "إعدادات Veil E2"), (settings.RightToLeft, settings.Text));
+            SettingsForm.ShowFor(app.Main, app.Settings, "Protection");
+            Assert.Equal("الحماية", App.All(settings).OfType<TabControl>().Single().SelectedTab.Text);
+        }
+        finally { L.Language = "en"; }
+    }
 }
