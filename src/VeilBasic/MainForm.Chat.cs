@@ -122,6 +122,7 @@ internal sealed partial class MainForm
             MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog, ShowInTaskbar = false };
         var list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
         var remove = new Button { Text = L.T("Remove"), Dock = DockStyle.Bottom, Height = 32 };
+        var close = new Button { Text = L.T("Close"), Dock = DockStyle.Bottom, Height = 32, DialogResult = DialogResult.Cancel };
         void Fill()
         {
             list.Items.Clear();
@@ -139,6 +140,8 @@ internal sealed partial class MainForm
         Fill();
         form.Controls.Add(list);
         form.Controls.Add(remove);
+        form.Controls.Add(close);
+        form.CancelButton = close;
         L.Translate(form);
         form.ShowDialog(this);
     }
