@@ -8,14 +8,14 @@ internal static class AskText
     {
         using Form form = new()
         {
-            Text = L.T(title), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
+            Text = title, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
             MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(12), RightToLeft = L.Ar ? RightToLeft.Yes : RightToLeft.No,
         };
-        Label label = new() { Text = L.T(prompt), AutoSize = true, MaximumSize = new Size(360, 0), UseMnemonic = false, Margin = new Padding(0, 0, 0, 6) };
+        Label label = new() { Text = prompt, AutoSize = true, MaximumSize = new Size(360, 0), UseMnemonic = false, Margin = new Padding(0, 0, 0, 6) };
         TextBox box = new() { Text = initial ?? "", Width = 360, Margin = new Padding(0, 0, 0, 12) };
-        Button ok = new() { Text = L.T("OK"), DialogResult = DialogResult.OK, AutoSize = true };
-        Button cancel = new() { Text = L.T("Cancel"), DialogResult = DialogResult.Cancel, AutoSize = true };
+        Button ok = new() { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
+        Button cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
         FlowLayoutPanel buttons = new() { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill, Margin = Padding.Empty };
         buttons.Controls.AddRange([cancel, ok]);
         FlowLayoutPanel column = new() { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Dock = DockStyle.Fill };

@@ -110,7 +110,7 @@ internal sealed partial class MainForm
         foreach (var m in due)
         {
             m.Notified = true;
-            ShowNotification(L.T("Scheduled message"), m.Label.Length > 0 ? m.Label : L.T("Press send to deliver it"));
+            ShowNotification("Scheduled message", m.Label.Length > 0 ? m.Label : L.T("Press send to deliver it"));
             _web.Open(Phone.ChatUrl(m.Phone, m.Text));
         }
         if (due.Count > 0) SaveSettings();
@@ -118,11 +118,11 @@ internal sealed partial class MainForm
 
     private void ShowScheduled()
     {
-        using var form = new Form { Text = L.T("Scheduled messages"), ClientSize = new Size(460, 300), StartPosition = FormStartPosition.CenterParent,
+        using var form = new Form { Text = "Scheduled messages", ClientSize = new Size(460, 300), StartPosition = FormStartPosition.CenterParent,
             MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog, ShowInTaskbar = false };
         var list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
-        var remove = new Button { Text = L.T("Remove"), Dock = DockStyle.Bottom, Height = 32 };
-        var close = new Button { Text = L.T("Close"), Dock = DockStyle.Bottom, Height = 32, DialogResult = DialogResult.Cancel };
+        var remove = new Button { Text = "Remove", Dock = DockStyle.Bottom, Height = 32 };
+        var close = new Button { Text = "Close", Dock = DockStyle.Bottom, Height = 32, DialogResult = DialogResult.Cancel };
         void Fill()
         {
             list.Items.Clear();
@@ -184,7 +184,7 @@ internal sealed partial class MainForm
 
     private void AddAccount()
     {
-        var name = AskText.Ask(this, L.T("Add a number"), L.T("A name for this number, for example Work:"), "")?.Trim();
+        var name = AskText.Ask(this, "Add a number", "A name for this number, for example Work:", "")?.Trim();
         if (string.IsNullOrEmpty(name)) return;
         // The id names the browser profile's folder, so it keeps only letters, digits and dashes.
         var stem = new string(name.ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray()).Trim('-');

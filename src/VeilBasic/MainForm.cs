@@ -220,7 +220,6 @@ internal sealed partial class MainForm : Form
     {
         SaveSettings();
         _web.SetZoom(_settings.Zoom);
-        _badgeShown = "";   // draw the badge again, it may have been switched off or on
         ApplySettingsToWindow();
         _state.SettingsChanged();
     }

@@ -10,7 +10,7 @@ internal sealed class ScheduleDialog : Form
 
     public ScheduleDialog(string phone)
     {
-        Text = L.T("Schedule a message");
+        Text = "Schedule a message";
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterParent;
@@ -22,11 +22,11 @@ internal sealed class ScheduleDialog : Form
         var grid = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
         foreach (var (caption, box) in new (string, Control)[] { ("Phone number", _phone), ("When", _when), ("Label", _label), ("Message", _text) })
         {
-            grid.Controls.Add(new Label { Text = L.T(caption), AutoSize = true, Margin = new Padding(0, 6, 8, 0), UseMnemonic = false });
+            grid.Controls.Add(new Label { Text = caption, AutoSize = true, Margin = new Padding(0, 6, 8, 0), UseMnemonic = false });
             grid.Controls.Add(box);
         }
-        var ok = new Button { Text = L.T("Schedule"), AutoSize = true };
-        var cancel = new Button { Text = L.T("Cancel"), AutoSize = true, DialogResult = DialogResult.Cancel };
+        var ok = new Button { Text = "Schedule", AutoSize = true };
+        var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
         ok.Click += (_, _) => Accept();
         var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
         buttons.Controls.Add(cancel);
