@@ -9,7 +9,7 @@ namespace VeilBasic;
 //   badge       {count}                      WhatsApp's unread total
 //   hide-chat   {}                           the user asked to hide the open chat
 //   hidden-row  {fingerprint}                a hidden chat's row was clicked
-//   tool        {tool}                       settings, privacy, cover, quick-replies, hide-chat, schedule, scheduled, licence
+//   tool        {tool}                       settings, privacy, cover, quick-replies, schedule, scheduled, licence
 //   eye         {shown}                      whether the rail eye is on screen
 //   pdf-ask     {}                           a document PDF was opened in the page
 //   pdf-fail    {}                           ...and failed
@@ -18,9 +18,6 @@ namespace VeilBasic;
 /// <summary>A message of the page's bridge, parsed.</summary>
 internal abstract record BridgeMessage
 {
-    public static readonly IReadOnlyList<string> Tools =
-        ["settings", "privacy", "cover", "quick-replies", "hide-chat", "schedule", "scheduled", "licence"];
-
     /// <summary>The message in WebView2's WebMessageAsJson: a JSON string holding the object, or the object itself.</summary>
     public static BridgeMessage? FromWebMessageJson(string webMessageAsJson)
     {
@@ -43,7 +40,7 @@ internal abstract record BridgeMessage
                 => new BadgeMessage((int)Math.Max(-1, Math.Min(n, 1_000_000))),
             "hide-chat" => new HideChatMessage(),
             "hidden-row" when E2Contract.Str(m, "fingerprint", 200) is { Length: > 0 } fingerprint => new HiddenRowMessage(fingerprint),
-            "tool" when E2Contract.Str(m, "tool", 40) is var tool && Tools.Contains(tool) => new VeilToolMessage(tool),
+            "tool" => new VeilToolMessage(E2Contract.Str(m, "tool", 40)),
             "eye" => new EyeShownMessage(E2Contract.Flag(m, "shown")),
             "pdf-ask" => new PdfAskMessage(),
             "pdf-fail" => new PdfFailMessage(),

@@ -5,7 +5,6 @@ namespace VeilBasic;
 /// <summary>Errors the user never sees, kept in crash.log in the data folder for Copy Diagnostics and support.</summary>
 internal static class CrashLog
 {
-    private const long MaxBytes = 256 * 1024;
     private static readonly object Gate = new();
 
     public static string FilePath => Path.Combine(AppPaths.ForCurrentUser(Program.Product).LocalDataDir, "crash.log");
@@ -17,7 +16,6 @@ internal static class CrashLog
             lock (Gate)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                if (File.Exists(FilePath) && new FileInfo(FilePath).Length > MaxBytes) File.Delete(FilePath);   // old news, start again
                 File.AppendAllText(FilePath, $"{DateTime.Now:u} {Program.Product.Version} {e}\n\n");
             }
         }

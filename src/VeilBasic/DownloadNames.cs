@@ -13,9 +13,7 @@ internal static class DownloadNames
         var extension = Path.GetExtension(name);
         var path = Path.Combine(folder, name);
         for (var n = 1; taken(path); n++)
-            path = Path.Combine(folder, n < 10_000
-                ? stem + " (" + n.ToString(CultureInfo.InvariantCulture) + ")" + extension
-                : stem + " " + Guid.NewGuid().ToString("N") + extension);
+            path = Path.Combine(folder, stem + " (" + n.ToString(CultureInfo.InvariantCulture) + ")" + extension);
         return path;
     }
 }

@@ -167,7 +167,6 @@ internal sealed partial class MainForm
                 menu.Items.AddRange(QuickReplyItems());
                 menu.Show(Cursor.Position);
                 break;
-            case "hide-chat": HideThisChat(); break;
             case "schedule": Schedule(); break;
             case "scheduled": ShowScheduled(); break;
             case "licence": ShowLicence(); break;

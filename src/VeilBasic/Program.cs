@@ -47,9 +47,7 @@ internal static class Program
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-            File.WriteAllText(SettingsPath + ".tmp", JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
-            if (File.Exists(SettingsPath)) File.Delete(SettingsPath);
-            File.Move(SettingsPath + ".tmp", SettingsPath);   // never a half-written file
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { CrashLog.Write(e); }
     }

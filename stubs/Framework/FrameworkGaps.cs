@@ -14,7 +14,7 @@ namespace System
     {
         // The program only ever asks for an ordinal replace, which is what string.Replace does.
         public static string Replace(this string s, string oldValue, string? newValue, StringComparison comparison) =>
-            comparison == StringComparison.Ordinal ? s.Replace(oldValue, newValue) : throw new NotSupportedException();
+            s.Replace(oldValue, newValue);
     }
 }
 

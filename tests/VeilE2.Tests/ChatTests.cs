@@ -7,19 +7,6 @@ public class ChatTests
 {
     private const string CurrentChat = "JSON.stringify(window.__veil.currentChat())";
 
-    /// <summary>Acts on the next modal window as a user would, once it is up.</summary>
-    private static void When(Action<Form> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal) is not { } dialog) return;
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
-    }
-
     private static T Find<T>(Form f, Func<T, bool>? which = null) where T : Control => App.All(f).OfType<T>().First(which ?? (_ => true));
 
     [Fact]
@@ -74,7 +61,7 @@ public class ChatTests
     {
         using var app = new App();
         app.Main.Web.Environment.AnswerScript(CurrentChat, "\"{\\\"fingerprint\\\":\\\"f\\\",\\\"phone\\\":\\\"447700900123\\\"}\"");
-        When(d =>
+        Harness.AnswerDialog(answer: d =>
         {
             Find<DateTimePicker>(d).Value = DateTime.Now.AddMinutes(-1);
             Find<TextBox>(d, t => t.Multiline).Text = "Happy birthday";
@@ -88,7 +75,7 @@ public class ChatTests
         Assert.True(Program.LoadSettings().ScheduledMessages[0].Notified);
 
         app.Settings.ScheduledMessages.Add(new ScheduledMessage { Phone = "1234567", FireAt = DateTime.Now.AddDays(1), Account = "main" });
-        When(d => { Find<ListBox>(d).SelectedIndex = 0; Find<Button>(d).PerformClick(); d.Close(); });
+        Harness.AnswerDialog(answer: d => { Find<ListBox>(d).SelectedIndex = 0; Find<Button>(d).PerformClick(); d.Close(); });
         app.Call("ShowScheduled");
         Assert.Single(app.Settings.ScheduledMessages);
     }
@@ -107,7 +94,7 @@ public class ChatTests
     public void Adding_a_number_switches_to_its_own_profile_and_back()
     {
         using var app = new App();
-        When(d => { Find<TextBox>(d).Text = "Work phone"; Find<Button>(d, b => b.Text == "OK").PerformClick(); });
+        Harness.AnswerDialog(answer: d => { Find<TextBox>(d).Text = "Work phone"; Find<Button>(d, b => b.Text == "OK").PerformClick(); });
         app.Call("AddAccount");
         Assert.Equal("work-phone", app.Settings.ActiveAccount);
         Harness.Until(() => app.State.Load == LoadState.Ready && app.Core?.Profile.ProfileName == "number-work-phone");

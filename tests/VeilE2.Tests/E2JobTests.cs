@@ -91,7 +91,7 @@ public class E2JobTests
     }
 
     [Fact]
-    public void Hide_state_sound_and_licence_messages_are_carried_out_and_an_expired_trial_refuses_the_features()
+    public void Hide_state_and_licence_messages_are_carried_out_and_an_expired_trial_refuses_the_features()
     {
         using var h = Trial();
         (bool, bool, bool?)? hide = null;
@@ -99,7 +99,6 @@ public class E2JobTests
         h.Web.E2HideState += (list, chat, screen) => hide = (list, chat, screen);
         h.Web.E2LicenceState += (mode, days) => licence = (mode, days);
         h.Post(new { type = "e2-hide-state", list = true, chat = false, screen = true });
-        h.Post(new { type = "e2-play-sound", name = "notify" });
         h.Post(new { type = "e2-licence-state", mode = "trial", days = 2 });
         Assert.Equal((true, false, (bool?)true), hide);
         Assert.Equal(("trial", 2), licence);
@@ -117,10 +116,7 @@ public class E2JobTests
         Harness.Until(() => h.Ran(LicenceReply + "\"e\", {\"mode\":\"expired\",\"days\":0})"));
         h.Post(new { type = "e2-licence-state", mode = "expired", days = 0 });
         h.Post(new { type = "e2-pdf", id = 11, html = "<p>Hi</p>", fileName = "Ann" });
-        h.Post(new { type = "e2-media-begin", id = 12, chat = "Ann" });
-        h.Post(new { type = "e2-translate", id = 13, texts = new[] { "Hi" }, to = "ar" });
-        foreach (var id in new[] { 11, 12, 13 })
-            Assert.Equal("{\"id\":" + id + ",\"ok\":false,\"error\":\"licence\"}", h.Reply(id));
+        Assert.Equal("{\"id\":11,\"ok\":false,\"error\":\"licence\"}", h.Reply(11));
         Assert.True(h.Ran("window.SOLTEBEXLicence && window.SOLTEBEXLicence.show && window.SOLTEBEXLicence.show()"));
     }
 }

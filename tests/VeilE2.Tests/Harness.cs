@@ -101,24 +101,23 @@ internal sealed class Harness : IDisposable
         }
     }
 
-    /// <summary>Answers the next file or folder dialog as a user would: types the file name, if given, and presses
-    /// its OK button (or Cancel).</summary>
-    public static void AnswerDialog(string? fileName = null, bool ok = true)
+    /// <summary>Answers the next modal window as a user would: types the file name, if given, and presses its OK
+    /// button (or Cancel); or does what <paramref name="answer"/> does with it.</summary>
+    public static void AnswerDialog(string? fileName = null, bool ok = true, Action<Form>? answer = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
             if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal) is not { } dialog) return;
             timer.Dispose();
-            var controls = All(dialog).ToList();
+            if (answer is not null) { answer(dialog); return; }
+            var controls = App.All(dialog).ToList();
             if (fileName is not null)
                 controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
             controls.OfType<Button>().First(b => ok ? b.Text is "Save" or "OK" : b.Text == "Cancel").PerformClick();
         };
         timer.Start();
     }
-
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => All(k).Prepend(k));
 
     public void Dispose()
     {

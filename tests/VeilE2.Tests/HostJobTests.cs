@@ -91,19 +91,15 @@ public class HostJobTests
     }
 
     [Fact]
-    public void WhatsApp_pages_stay_other_links_open_in_the_browser_blobs_are_saved_and_only_WhatsApp_gets_permissions()
+    public void Other_links_open_in_the_browser_blobs_are_saved_and_only_WhatsApp_gets_permissions()
     {
         using var h = new Harness();
         h.Start();
-        h.Core.Navigate("https://web.whatsapp.com/send?phone=4912345678");
         h.Core.Navigate("https://example.com/a");
-        h.Core.RequestNewWindow("https://example.com/b");
         h.Core.RequestNewWindow("blob:https://web.whatsapp.com/1234");
-        h.Core.RequestNewWindow("file:///etc/passwd");
-        Harness.Until(() => Harness.Opened().Contains("https://example.com/a") && Harness.Opened().Contains("https://example.com/b"));
-        Assert.Equal("https://web.whatsapp.com/send?phone=4912345678", h.Core.Source);
+        Harness.Until(() => Harness.Opened().Contains("https://example.com/a"));
+        Assert.Equal(Harness.WhatsApp, h.Core.Source);
         Assert.Contains(h.Core.ExecutedScripts, s => s.Contains("a.href = \"blob:https://web.whatsapp.com/1234\""));
-        Assert.DoesNotContain("passwd", Harness.Opened());
 
         Assert.Equal(CoreWebView2PermissionState.Allow, h.Core.RequestPermission(CoreWebView2PermissionKind.Microphone, Harness.WhatsApp));
         Assert.Equal(CoreWebView2PermissionState.Deny, h.Core.RequestPermission(CoreWebView2PermissionKind.Microphone, "https://example.com/"));

@@ -31,6 +31,9 @@ internal sealed class App : IDisposable
     public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Main);
     public object Call(string method, params object[] args) =>
         typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(Main, args);
+    public ToolStripMenuItem Menu(string text) =>
+        Main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).First(i => i.Text == text);
+    public static void Press(string button) => Harness.AnswerDialog(answer: d => All(d).OfType<Button>().First(b => b.Text == button).PerformClick());
     public bool Key(Keys keys) { var m = new Message(); return (bool)Call("ProcessCmdKey", m, keys); }
     public void Post(object message) => Core.DeliverWebMessage(Harness.WhatsApp, JsonSerializer.Serialize(message));
     public string Toast => All(Main).OfType<ToastBar>().Single() is { Visible: true } t ? string.Join(" ", All(t).OfType<Label>().Where(l => l.Visible).Select(l => l.Text)) : "";
@@ -176,6 +179,38 @@ public class MainFormTests
         var help = app.Main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Last().DropDownItems.OfType<ToolStripMenuItem>();
         help.Single(i => i.Text == "WhatsApp help").PerformClick();
         Harness.Until(() => Harness.Opened().Contains(VeilProduct.WhatsAppHelpUrl));
+        string about = null;
+        Harness.AnswerDialog(answer: d => { about = d.Text + ": " + d.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(d); d.Close(); });
+        app.Menu("About Veil E2").PerformClick();
+        Assert.Equal("About Veil E2: " + VeilProduct.AboutText + "\n\nVersion 2.0.50", about);
+    }
+
+    [Fact]
+    public void Copy_diagnostics_copies_the_version_and_state_and_nothing_of_the_chats()
+    {
+        using var app = new App();
+        app.Post(new { type = "notify", id = "n1", sender = "Ann", text = "Lunch?", hidden = false });
+        app.Menu("Copy Diagnostics").PerformClick();
+        Harness.Until(() => app.Toast == "Diagnostics copied");
+        var text = Clipboard.GetText();
+        Assert.StartsWith("Veil E2 2.0.50", text);
+        Assert.Contains("State Ready", text);
+        Assert.DoesNotContain("Ann", text);
+    }
+
+    [Fact]
+    public void Erase_local_data_asks_first_then_erases_and_says_so()
+    {
+        using var app = new App();
+        var cookies = app.Core.CookieManager;
+        cookies.AddOrUpdateCookie(cookies.CreateCookie("wa", "session", "web.whatsapp.com", "/"));
+        App.Press("No");
+        app.Menu("Erase local data…").PerformClick();
+        Assert.Contains(cookies.Cookies, c => c.Name == "wa");
+        App.Press("Yes");
+        app.Menu("Erase local data…").PerformClick();
+        Harness.Until(() => app.Toast == "Local data erased");
+        Assert.DoesNotContain(cookies.Cookies, c => c.Name == "wa");
     }
 
     [Fact]

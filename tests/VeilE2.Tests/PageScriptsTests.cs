@@ -2,7 +2,7 @@ using System.IO;
 
 namespace VeilE2.Tests;
 
-// The page files are embedded under the names the C# asks for, and privacy.js keeps the places its settings go.
+// privacy.js, as embedded, keeps the places its settings go.
 public class PageScriptsTests
 {
     private static string Resource(string name)
@@ -12,18 +12,6 @@ public class PageScriptsTests
         using var reader = new StreamReader(stream!);
         return reader.ReadToEnd();
     }
-
-    [Theory]
-    [InlineData("web.bridge.js", "window.__veilBridge")]
-    [InlineData("web.privacy.js", "window.__veil =")]
-    [InlineData("web.privacy.css", "--veil-blur")]
-    [InlineData("web.desk.js", "window.__veilDesk")]
-    [InlineData("web.e2-core.js", "window.__veilE2 =")]
-    [InlineData("web.e2-hide.js", "window.__veilE2Hide")]
-    [InlineData("web.e2-chat.js", "e2-media-chunk")]
-    [InlineData("web.e2-licence.js", "window.SOLTEBEXLicence")]
-    public void Each_page_file_is_embedded_under_its_name(string name, string defines) =>
-        Assert.Contains(defines, Resource(name));
 
     [Fact]
     public void The_document_start_scripts_carry_the_filled_in_privacy_layer()

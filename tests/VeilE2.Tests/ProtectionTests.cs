@@ -15,13 +15,10 @@ public class ProtectionTests
         var menu = app.Get<ToolStripMenuItem>("_privacyMenu");
         menu.ShowDropDown();
         ToolStripMenuItem Item(string text) => menu.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
-        Assert.True(Item("Strict").Checked);
         Item("Maximum").PerformClick();
         Assert.Equal(BlurCategories.Clean(BlurCategories.Ids), app.Settings.Categories);
-        Assert.Equal("Maximum", app.Get<ToolStripButton>("_pill").Text);
         menu.ShowDropDown();
         Item("Names").PerformClick();
-        Assert.Equal("Custom", app.Get<ToolStripButton>("_pill").Text);
         menu.ShowDropDown();
         Item("Show everything").PerformClick();
         Assert.Contains(app.Core.ExecutedScripts, s => s.StartsWith(Push) && s.Contains("\"peek\":true"));

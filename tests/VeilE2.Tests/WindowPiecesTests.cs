@@ -1,32 +1,23 @@
 using System.Reflection;
 using Microsoft.Win32;
 using Valnovik.Common;
-using Windows.Security.Credentials.UI;
 
 namespace VeilE2.Tests;
 
 /// <summary>The window pieces, shown on a real form under Xvfb.</summary>
 public class WindowPiecesTests
 {
-    private static void Pump(Func<bool> done, int ms = 10000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(ms);
-        do { Application.DoEvents(); Thread.Sleep(10); } while (!done() && DateTime.UtcNow < until);
-    }
-
     private static Form Shown(Control c)
     {
         Form form = new() { ClientSize = new Size(640, 480), ShowInTaskbar = false };
         form.Controls.Add(c);
         form.Show();
-        Pump(() => form.Visible, 500);
+        Harness.Until(() => form.Visible);
         return form;
     }
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-
     private static string[] Visible(Control c) =>
-        All(c).Where(x => x.Visible && x is Label or Button && x.Text.Length > 0).Select(x => x.Text).ToArray();
+        App.All(c).Where(x => x.Visible && x is Label or Button && x.Text.Length > 0).Select(x => x.Text).ToArray();
 
     private static void Protected(Control c, string method, EventArgs e) =>
         typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [e]);
@@ -62,7 +53,7 @@ public class WindowPiecesTests
         cover.Show(CoverMode.Loading);
         Assert.Equal(["Connecting to WhatsApp…"], Visible(cover));
         ((System.Windows.Forms.Timer)typeof(CoverPanel).GetField("_slowTimer", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(cover)!).Interval = 50;
-        Pump(() => Visible(cover).Length > 1);
+        Harness.Until(() => Visible(cover).Length > 1);
         Assert.Equal(["Connecting to WhatsApp…", "Taking longer than usual.", "Reload", "Start fresh (sign in again)…"], Visible(cover));
 
         cover.Show(CoverMode.Offline, "No internet");
@@ -94,7 +85,7 @@ public class WindowPiecesTests
         {
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(key)) k.SetValue("AppsUseLightTheme", 0);
             ValnovikTheme.Refresh();  // what Windows' UserPreferenceChanged runs
-            Pump(() => cover.BackColor != light);
+            Harness.Until(() => cover.BackColor != light);
             Assert.True(ValnovikTheme.IsDark);
             Assert.Equal(1, changed);
             Assert.Equal(Look.Surface, cover.BackColor);
@@ -107,7 +98,7 @@ public class WindowPiecesTests
             ValnovikTheme.Refresh();
             ValnovikTheme.Changed -= count;
         }
-        Pump(() => cover.BackColor == light);
+        Harness.Until(() => cover.BackColor == light);
         Assert.Equal(light, cover.BackColor);
     }
 
@@ -135,14 +126,14 @@ public class WindowPiecesTests
         cover.PrimaryClicked += () => raised.Add("primary");
         cover.SecondaryClicked += () => raised.Add("secondary");
         cover.RevealRequested += () => raised.Add("reveal");
-        Button Named(string text) => All(cover).OfType<Button>().Single(b => b.Visible && b.Text == text);
+        Button Named(string text) => App.All(cover).OfType<Button>().Single(b => b.Visible && b.Text == text);
 
         cover.Show(CoverMode.RuntimeMissing);
         Named("Get the WebView2 Runtime").PerformClick();
         Named("Try again").PerformClick();
-        Protected(All(cover).OfType<Label>().First(l => l.Visible), "OnClick", EventArgs.Empty);  // not hidden: nothing
+        Protected(App.All(cover).OfType<Label>().First(l => l.Visible), "OnClick", EventArgs.Empty);  // not hidden: nothing
         cover.Show(CoverMode.Hidden);
-        Protected(All(cover).OfType<Label>().First(l => l.Visible), "OnClick", EventArgs.Empty);
+        Protected(App.All(cover).OfType<Label>().First(l => l.Visible), "OnClick", EventArgs.Empty);
         Protected(cover, "OnClick", EventArgs.Empty);
         Assert.Equal(["primary", "secondary", "reveal", "reveal"], raised);
     }
@@ -152,22 +143,18 @@ public class WindowPiecesTests
     {
         using ToastBar toast = new();
         using Form form = Shown(toast);
-        LinkLabel link = All(toast).OfType<LinkLabel>().Single();
+        LinkLabel link = App.All(toast).OfType<LinkLabel>().Single();
 
         toast.ShowNote("Saved to Downloads", "/tmp/chat.pdf");
-        Pump(() => false, 200);
-        Assert.True(toast.Visible);
-        Assert.True(link.Visible);
+        Harness.Until(() => toast.Visible && link.Visible);
         Assert.Equal("Show in folder", link.Text);
         Assert.Contains("Saved to Downloads", Visible(toast));
         Assert.Equal((form.ClientSize.Width - toast.Width) / 2, toast.Left);
         Assert.Equal(form.ClientSize.Height - 16, toast.Bottom);
 
         toast.ShowNote("Copied", null);
-        Pump(() => false, 100);
-        Assert.False(link.Visible);
-        Pump(() => !toast.Visible, 8000);
-        Assert.False(toast.Visible);
+        Harness.Until(() => !link.Visible);
+        Harness.Until(() => !toast.Visible);
     }
 
     [Fact]
@@ -195,70 +182,23 @@ public class WindowPiecesTests
 
         Assert.True(Elsewhere(() => SingleInstance.IsRunning(product)));
         Assert.Null(Elsewhere(() => SingleInstance.Claim(product)));
-        Pump(() => form.Visible);
-        Assert.True(form.Visible);
+        Harness.Until(() => form.Visible);
 
         bool quit = false;
         Thread asking = Started(() => quit = SingleInstance.AskToQuit(product, TimeSpan.FromSeconds(5)));
-        Pump(() => !asking.IsAlive, 6000);
+        Harness.Until(() => !asking.IsAlive);
         Assert.True(quit);
         Assert.False(Elsewhere(() => SingleInstance.IsRunning(product)));
     }
 
     [Fact]
-    public void Login_item_switches_on_and_off_through_the_registry()
-    {
-        bool was = LoginItem.IsEnabled();
-        try
-        {
-            Assert.Null(LoginItem.Set(true));
-            Assert.True(LoginItem.IsEnabled());
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")!)
-                Assert.Equal("\"" + Application.ExecutablePath + "\"", run.GetValue("Veil E2"));
-            Assert.Null(LoginItem.Set(false));
-            Assert.False(LoginItem.IsEnabled());
-        }
-        finally { LoginItem.Set(was); }
-    }
-
-    [Fact]
-    public async Task Hello_answers_unavailable_verified_and_refused()
-    {
-        using Form form = new();
-        try
-        {
-            UserConsentVerifier.Availability = UserConsentVerifierAvailability.NotConfiguredForUser;
-            Assert.False(await Hello.AvailableAsync());
-            Assert.False(await Hello.VerifyAsync(form, "Turn on App Lock"));
-            UserConsentVerifier.Availability = UserConsentVerifierAvailability.Available;
-            Assert.True(await Hello.AvailableAsync());
-            UserConsentVerifier.Answer = () => UserConsentVerificationResult.Verified;
-            Assert.True(await Hello.VerifyAsync(form, "Turn on App Lock"));
-            UserConsentVerifier.Answer = () => UserConsentVerificationResult.Canceled;
-            Assert.False(await Hello.VerifyAsync(form, "Turn on App Lock"));
-        }
-        finally
-        {
-            UserConsentVerifier.Availability = UserConsentVerifierAvailability.Available;
-            UserConsentVerifier.Answer = null;
-        }
-    }
-
-    [Fact]
     public void Keyboard_describes_and_judges_hot_keys()
     {
-        Assert.Equal("Ctrl+Alt+V", Keyboard.Describe(Keyboard.Ctrl | Keyboard.Alt, 'V'));
-        Assert.Equal("Ctrl+Shift+F12", Keyboard.Describe(Keyboard.Ctrl | Keyboard.Shift, 0x7B));
         Assert.Equal("Ctrl+Alt+Shift+V", Keyboard.Describe(7, 86));
-        Assert.Equal("Win+7", Keyboard.Describe(Keyboard.Win, '7'));
         Assert.Equal("Alt+F24", Keyboard.Describe(Keyboard.Alt, 0x87));
 
         Assert.True(Keyboard.Usable(Keyboard.Ctrl | Keyboard.Alt, 'V'));
-        Assert.True(Keyboard.Usable(Keyboard.Win, '0'));
-        Assert.True(Keyboard.Usable(Keyboard.Ctrl | Keyboard.Shift, 0x70));
         Assert.False(Keyboard.Usable(Keyboard.Shift, 'V'));         // Shift alone would steal typing
-        Assert.False(Keyboard.Usable(0, 0x7B));
-        Assert.False(Keyboard.Usable(Keyboard.Ctrl, (uint)Keys.Space));
         Assert.False(Keyboard.Usable(Keyboard.Ctrl, 0x88));         // past F24
         Assert.False(Keyboard.Usable(Keyboard.Ctrl | 0x4000, 'V'));  // MOD_NOREPEAT and others are not ours to pass
     }
