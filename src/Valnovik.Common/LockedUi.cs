@@ -14,7 +14,7 @@ public static class LockedUi
         Button b = new() { Text = "Contact support", AutoSize = true, Padding = new Padding(10, 2, 10, 2), UseMnemonic = false };
         b.Click += (_, _) =>
         {
-            try { using Process? mail = Process.Start(new ProcessStartInfo(SupportAddress) { UseShellExecute = true }); }
+            try { using Process? mail = Shell.Open(SupportAddress); }
             catch (Exception e) when (e is Win32Exception or InvalidOperationException or FileNotFoundException) { }  // no mail program
         };
         ValnovikTheme.StyleAccentButton(b);

@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using Valnovik.Common;
 
 namespace VeilBasic;
 
@@ -9,14 +9,7 @@ internal static class Links
     public static void OpenExternally(string uri, IWin32Window? owner)
     {
         if (!Uri.TryCreate(uri, UriKind.Absolute, out var u) || u.Scheme is not ("http" or "https" or "mailto")) return;
-        try
-        {
-            // Windows opens a link through the shell; elsewhere (Mono) the desktop's xdg-open does.
-            var info = Environment.OSVersion.Platform == PlatformID.Win32NT
-                ? new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }
-                : new ProcessStartInfo("xdg-open", "\"" + u.AbsoluteUri + "\"") { UseShellExecute = false };
-            using var process = Process.Start(info);
-        }
+        try { using var process = Shell.Open(u.AbsoluteUri); }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
         {
             MessageBox.Show(owner, L.T("Veil E2 couldn't open the link in your browser."), Program.Product.DisplayName,

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Valnovik.Common;
 
 namespace VeilBasic;
@@ -72,7 +71,7 @@ internal sealed partial class MainForm : Form
         _web.ShortcutPressed += keys => RunShortcut(keys);
         _web.BrowserStopped += Quit;
         _web.PdfWait += () => _toast.ShowNote(L.T("Opening the document…"), null);
-        _web.PdfArrived += path => { OpenShell(path); _web.CloseDocViewer(); };
+        _web.PdfArrived += path => { OpenDocument(path); _web.CloseDocViewer(); };
         _web.PdfFailed += () => _toast.ShowNote(L.T("The document couldn't be opened"), null);
         _web.E2LicenceState += (mode, days) => { _licenceMode = mode; _licenceDays = days; ApplyState(); };
         HookWebPrivacy();
@@ -312,10 +311,13 @@ internal sealed partial class MainForm : Form
 
     // ---- small helpers -------------------------------------------------
 
-    private static void OpenShell(string target)
+    private void OpenDocument(string path)
     {
-        try { using var _ = Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
-        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException) { }
+        try { using var _ = Shell.Open(path); }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
+        {
+            _toast.ShowNote(L.T("The document couldn't be opened"), null);
+        }
     }
 
     private static async void Run(Func<Task> work)

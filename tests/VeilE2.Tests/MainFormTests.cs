@@ -160,6 +160,7 @@ public class MainFormTests
         Assert.Equal("Opening the document…", app.Toast);
         app.Core.DeliverDownload("doc.pdf", "application/pdf", [1]);
         Harness.Until(() => app.Core.ExecutedScripts.Contains("window.__veilDesk && window.__veilDesk.closeDocViewer()"));
+        Harness.Until(() => Harness.Opened().Split('\n').Any(p => p.EndsWith("doc.pdf") && File.Exists(p)));
         app.Post(new { type = "pdf-fail" });
         Assert.Equal("The document couldn't be opened", app.Toast);
     }
@@ -176,6 +177,9 @@ public class MainFormTests
         var help = app.Main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Last().DropDownItems.OfType<ToolStripMenuItem>();
         help.Single(i => i.Text == "WhatsApp help").PerformClick();
         Harness.Until(() => Harness.Opened().Contains(VeilProduct.WhatsAppHelpUrl));
+        SettingsForm.ShowFor(app.Main, app.Settings, "Support");
+        App.All(App.Open<SettingsForm>()!).OfType<Button>().Single(b => b.Text == "Contact support").PerformClick();
+        Harness.Until(() => Harness.Opened().Contains("mailto:support@valnovik.com"));
     }
 
     [Fact]
