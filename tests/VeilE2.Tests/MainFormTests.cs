@@ -163,6 +163,7 @@ public class MainFormTests
         Assert.Equal("Opening the document…", app.Toast);
         app.Core.DeliverDownload("doc.pdf", "application/pdf", [1]);
         Harness.Until(() => app.Core.ExecutedScripts.Contains("window.__veilDesk && window.__veilDesk.closeDocViewer()"));
+        Harness.Until(() => Harness.Opened().Split('\n').Any(p => p.EndsWith("doc.pdf") && File.Exists(p)));
         app.Post(new { type = "pdf-fail" });
         Assert.Equal("The document couldn't be opened", app.Toast);
     }
@@ -176,9 +177,11 @@ public class MainFormTests
         app.Main.Web.Environment.AnswerScript("SOLTEBEXLicence.show) ?", "\"shown\"");
         app.Get<ToolStripMenuItem>("_licenceItem").PerformClick();
         Harness.Until(() => app.Core.ExecutedScripts.Any(s => s.Contains("SOLTEBEXLicence.show")));
-        var help = app.Main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Last().DropDownItems.OfType<ToolStripMenuItem>();
-        help.Single(i => i.Text == "WhatsApp help").PerformClick();
+        app.Menu("WhatsApp help").PerformClick();
         Harness.Until(() => Harness.Opened().Contains(VeilProduct.WhatsAppHelpUrl));
+        SettingsForm.ShowFor(app.Main, app.Settings, "Support");
+        App.All(App.Open<SettingsForm>()!).OfType<Button>().Single(b => b.Text == "Contact support").PerformClick();
+        Harness.Until(() => Harness.Opened().Contains("mailto:support@valnovik.com"));
         string about = null;
         Harness.AnswerDialog(answer: d => { about = d.Text + ": " + d.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(d); d.Close(); });
         app.Menu("About Veil E2").PerformClick();
