@@ -20,7 +20,7 @@ internal static class Links
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
         {
             MessageBox.Show(owner, L.T("Veil E2 couldn't open the link in your browser."), Program.Product.DisplayName,
-                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, L.Boxes);
         }
     }
 }

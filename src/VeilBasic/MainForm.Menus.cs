@@ -71,7 +71,7 @@ internal sealed partial class MainForm
     }
 
     private void ShowAbout() => MessageBox.Show(this, L.T(VeilProduct.AboutText) + "\n\n" + L.F("Version {}", Program.Product.Version),
-        L.T("About Veil E2"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+        L.T("About Veil E2"), MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, L.Boxes);
 
     private static ToolStripMenuItem SubMenu(string text, params ToolStripItem[] items)
     {

@@ -224,6 +224,16 @@ internal sealed partial class MainForm : Form
         _state.SettingsChanged();
     }
 
+    /// <summary>The interface language changed: the window, its menus, WhatsApp Web and the settings window follow.</summary>
+    public void LanguageChanged()
+    {
+        L.Translate(this);
+        L.Translate(_tray.ContextMenuStrip);
+        Restart();
+        SettingsForm.Reopen(this, _settings);
+        foreach (var settings in Application.OpenForms.OfType<SettingsForm>()) L.Translate(settings);
+    }
+
     /// <summary>Version, browser and the page's structure, never names or messages, to the clipboard.</summary>
     public async void CopyDiagnostics()
     {
@@ -242,7 +252,7 @@ internal sealed partial class MainForm : Form
     public async void EraseData(IWin32Window owner)
     {
         if (MessageBox.Show(owner, L.T("Erase this PC's WhatsApp session, cache and media? You will have to link this PC again."),
-                Program.Product.DisplayName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                Program.Product.DisplayName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2, L.Boxes) != DialogResult.Yes)
             return;
         await _web.EraseAllDataAsync();
         _toast.ShowNote(L.T("Local data erased"), null);

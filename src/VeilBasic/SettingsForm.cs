@@ -337,6 +337,13 @@ internal sealed class SettingsForm : Form
       on => { _s.AskWhereToSave = on; Changed(); }));
 
     panel.Controls.Add(Heading("Display"));
+    panel.Controls.Add(Choice("Language", new[] { "en", "ar" }, id => id == "ar" ? "العربية" : "English", _s.Language, v =>
+    {
+      _s.Language = L.Language = v;
+      _s.Normalize();   // the default quick replies in the new language
+      _main.LanguageChanged();
+      Changed();
+    }));
     var textRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 4) };
     textRow.Controls.Add(new Label
       { Text = "Text size", AutoSize = true, Margin = new Padding(0, 8, 8, 0), UseMnemonic = false });

@@ -179,19 +179,25 @@ public class MainFormTests
     }
 
     [Fact]
-    public void In_arabic_the_windows_read_right_to_left_and_a_tab_is_found_by_its_english_title()
+    public void Choosing_arabic_in_settings_turns_the_windows_right_to_left_and_english_turns_them_back()
     {
-        using var app = new App(s => s.Language = "ar");
+        using var app = new App();
+        Form Settings() => App.Open<SettingsForm>()!;
+        string Tab() => App.All(Settings()).OfType<TabControl>().Single().SelectedTab.Text;
+        void Choose(string language) => App.All(Settings()).OfType<ComboBox>().Single(b => b.Items.Contains("English")).SelectedItem = language;
         try
         {
+            app.Key(Keys.Control | Keys.Oemcomma);
+            SettingsForm.ShowFor(app.Main, app.Settings, "General");
+            Choose("العربية");
+            Assert.Equal((RightToLeft.Yes, "إعدادات Veil E2", "عام"), (Settings().RightToLeft, Settings().Text, Tab()));
             Assert.Equal((RightToLeft.Yes, "الخصوصية"), (app.Main.RightToLeft, app.Main.MainMenuStrip.Items[0].Text));
             app.State.CoverNow();
             Assert.Contains("المحتوى مخفي", App.All(app.Main).OfType<CoverPanel>().Single().Controls.Cast<Control>().SelectMany(App.All).Select(c => c.Text));
-            app.Key(Keys.Control | Keys.Oemcomma);
-            var settings = App.Open<SettingsForm>()!;
-            Assert.Equal((RightToLeft.Yes, "إعدادات Veil E2"), (settings.RightToLeft, settings.Text));
             SettingsForm.ShowFor(app.Main, app.Settings, "Protection");
-            Assert.Equal("الحماية", App.All(settings).OfType<TabControl>().Single().SelectedTab.Text);
+            Assert.Equal("الحماية", Tab());
+            Choose("English");
+            Assert.Equal((RightToLeft.No, "Protection", RightToLeft.No, "Privacy"), (Settings().RightToLeft, Tab(), app.Main.RightToLeft, app.Main.MainMenuStrip.Items[0].Text));
         }
         finally { L.Language = "en"; }
     }
