@@ -5,6 +5,7 @@ namespace VeilBasic;
 /// <summary>The floating eye: a round button over the page that can be dragged anywhere on it.</summary>
 internal sealed class EyeButton : Control
 {
+    private readonly System.Windows.Forms.Timer _click = new() { Interval = SystemInformation.DoubleClickTime };
     private Point _down;
     private bool _dragging;
     private bool _highlighted;
@@ -19,6 +20,7 @@ internal sealed class EyeButton : Control
         Size = new Size(40, 40);
         Cursor = Cursors.Hand;
         AccessibleRole = AccessibleRole.PushButton;
+        _click.Tick += (_, _) => { _click.Stop(); base.OnClick(EventArgs.Empty); };
     }
 
     /// <summary>Lit while everything shows, so it is plain that the blur is off.</summary>
@@ -62,9 +64,15 @@ internal sealed class EyeButton : Control
         if (_dragging) Moved?.Invoke();
     }
 
-    // A drag is not a click.
+    // A drag is not a click, nor is a right click; a click waits until it can't be the start of a double click.
     protected override void OnClick(EventArgs e)
     {
-        if (!_dragging) base.OnClick(e);
+        if (!_dragging && e is MouseEventArgs { Button: MouseButtons.Left }) _click.Start();
+    }
+
+    protected override void OnDoubleClick(EventArgs e)
+    {
+        _click.Stop();
+        base.OnDoubleClick(e);
     }
 }

@@ -70,7 +70,7 @@ internal sealed partial class MainForm
     private bool QuickReplyKey(Keys keys)
     {
         int index = (int)(keys & Keys.KeyCode) - (int)Keys.D1;
-        if ((keys & Keys.Modifiers) != (Keys.Control | Keys.Alt) || index is < 0 or > 8 || index >= _settings.QuickReplies.Count) return false;
+        if (_state.Locked || (keys & Keys.Modifiers) != (Keys.Control | Keys.Alt) || index is < 0 or > 8 || index >= _settings.QuickReplies.Count) return false;
         InsertQuickReply(_settings.QuickReplies[index]);
         return true;
     }

@@ -33,7 +33,7 @@ internal sealed partial class MainForm : IMessageFilter
     /// <summary>The pill, the cover button and the eye, with what makes them work.</summary>
     private void AddPrivacyStrip()
     {
-        _pill.Click += (_, _) => _privacyMenu.ShowDropDown();
+        _pill.Click += (_, _) => BeginInvoke(new Action(_privacyMenu.ShowDropDown));   // once the strip has ended the click
         _coverButton.Click += (_, _) => CoverOrReveal();
         _menu.Items.Add(_coverButton);
         _menu.Items.Add(_pill);
@@ -83,6 +83,7 @@ internal sealed partial class MainForm : IMessageFilter
     /// <summary>Whatever the privacy state shows outside the page and the cover.</summary>
     private void ApplyPrivacy()
     {
+        _pill.Enabled = _privacyMenu.Enabled = _chatMenu.Enabled = !_state.Locked;
         _pill.Text = L.T(_state.PillText);
         _pill.ToolTipText = L.T(_state.Summary);
         _coverButton.Text = L.T(_state.CoverButtonText);

@@ -209,8 +209,9 @@ internal sealed partial class MainForm : Form
 
     // ---- what the settings window calls --------------------------------
 
-    private void ShowSettings()
+    private async void ShowSettings()
     {
+        if (_state.Locked && !await Hello.VerifyAsync(this, L.T("Unlock Veil E2"))) return;
         SettingsForm.ShowFor(this, _settings);
         foreach (var settings in Application.OpenForms.OfType<SettingsForm>()) L.Translate(settings);
     }

@@ -76,6 +76,25 @@ public class ProtectionTests
     }
 
     [Fact]
+    public void A_right_click_or_a_double_click_on_the_eye_leaves_the_blur()
+    {
+        using var app = new App();
+        var eye = app.Get<EyeButton>("_eye");
+        var click = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var left = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
+        void Wait() { var end = DateTime.UtcNow.AddMilliseconds(2 * SystemInformation.DoubleClickTime); Harness.Until(() => DateTime.UtcNow > end); }
+        click.Invoke(eye, [new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0)]);
+        Wait();
+        click.Invoke(eye, [left]);
+        typeof(Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(eye, [EventArgs.Empty]);
+        Wait();
+        Assert.DoesNotContain(app.Core.ExecutedScripts, s => s.StartsWith(Push) && s.Contains("\"peek\":true"));
+        app.State.SetContentHidden(false);
+        click.Invoke(eye, [left]);
+        Harness.Until(() => app.State.Clear);
+    }
+
+    [Fact]
     public void The_peek_key_held_alone_shows_everything_until_let_go()
     {
         using var app = new App();
@@ -123,6 +142,20 @@ public class ProtectionTests
         app.Call("OnSessionSwitch", null!, new Microsoft.Win32.SessionSwitchEventArgs(Microsoft.Win32.SessionSwitchReason.SessionLock));
         Harness.Until(() => app.State.Locked);
         Assert.False(app.State.HiddenChatsRevealed);
+    }
+
+    [Fact]
+    public void While_locked_settings_asks_hello_and_the_menus_do_nothing()
+    {
+        using var app = new App(s => { s.LockEnabled = true; s.LockOnLaunch = true; });
+        UserConsentVerifier.Answer = () => UserConsentVerificationResult.Canceled;
+        app.Key(Keys.Control | Keys.Oemcomma);
+        Assert.Null(App.Open<SettingsForm>());
+        Assert.False(app.Get<ToolStripMenuItem>("_privacyMenu").Enabled || app.Get<ToolStripMenuItem>("_chatMenu").Enabled || app.Get<ToolStripButton>("_pill").Enabled);
+        Assert.False(app.Key(Keys.Control | Keys.Alt | Keys.D1));
+        UserConsentVerifier.Answer = () => UserConsentVerificationResult.Verified;
+        app.Key(Keys.Control | Keys.Oemcomma);
+        Assert.NotNull(App.Open<SettingsForm>());
     }
 
     [Fact]
