@@ -167,7 +167,7 @@ internal sealed partial class MainForm : Form
         if (QuickReplyKey(keys)) return true;
         switch (Shortcuts.Resolve((int)(keys & Keys.KeyCode), keys.HasFlag(Keys.Control), keys.HasFlag(Keys.Shift), keys.HasFlag(Keys.Alt)))
         {
-            case ShortcutAction.TogglePrivacy: _state.TogglePrivacy(); SaveSettings(); return true;
+            case ShortcutAction.TogglePrivacy when !_state.Locked: _state.TogglePrivacy(); SaveSettings(); return true;
             case ShortcutAction.CoverNow: CoverOrReveal(); return true;
             case ShortcutAction.Reload: _web.Reload(); return true;
             case ShortcutAction.ActualSize: Zoom(ZoomSteps.Actual); return true;
@@ -210,7 +210,7 @@ internal sealed partial class MainForm : Form
 
     private async void ShowSettings()
     {
-        if (_state.Locked && !await Hello.VerifyAsync(this, L.T("Unlock Veil E2"))) return;
+        if (_state.Locked && !await Hello.VerifyAsync(this, L.T("Veil E2 Settings"))) return;
         SettingsForm.ShowFor(this, _settings);
         foreach (var settings in Application.OpenForms.OfType<SettingsForm>()) L.Translate(settings);
     }

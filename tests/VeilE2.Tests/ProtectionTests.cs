@@ -149,7 +149,7 @@ public class ProtectionTests
         app.Key(Keys.Control | Keys.Oemcomma);
         Assert.Null(App.Open<SettingsForm>());
         Assert.False(app.Get<ToolStripMenuItem>("_privacyMenu").Enabled || app.Get<ToolStripMenuItem>("_chatMenu").Enabled || app.Get<ToolStripButton>("_pill").Enabled);
-        Assert.False(app.Key(Keys.Control | Keys.Alt | Keys.D1));
+        Assert.False(app.Key(Keys.Control | Keys.Alt | Keys.D1) || app.Key(Keys.Control | Keys.Shift | Keys.P));
         UserConsentVerifier.Answer = () => UserConsentVerificationResult.Verified;
         app.Key(Keys.Control | Keys.Oemcomma);
         Assert.NotNull(App.Open<SettingsForm>());
