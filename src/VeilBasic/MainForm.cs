@@ -212,7 +212,6 @@ internal sealed partial class MainForm : Form
     {
         if (_state.Locked && !await Hello.VerifyAsync(this, L.T("Veil E2 Settings"))) return;
         SettingsForm.ShowFor(this, _settings);
-        foreach (var settings in Application.OpenForms.OfType<SettingsForm>()) L.Translate(settings);
     }
 
     /// <summary>A setting changed in the settings window: saved, and everything that shows it follows.</summary>
@@ -231,7 +230,6 @@ internal sealed partial class MainForm : Form
         L.Translate(_tray.ContextMenuStrip);
         Restart();
         SettingsForm.Reopen(this, _settings);
-        foreach (var settings in Application.OpenForms.OfType<SettingsForm>()) L.Translate(settings);
     }
 
     /// <summary>Version, browser and the page's structure, never names or messages, to the clipboard.</summary>

@@ -86,6 +86,7 @@ internal sealed class SettingsForm : Form
     Controls.Add(_tabs);
 
     ResumeLayout(true);
+    L.Translate(this);
   }
 
 
