@@ -151,7 +151,9 @@ internal sealed partial class MainForm : IMessageFilter
 
     private void Lock()
     {
-        if (_settings.LockEnabled) _state.SetLocked(true);
+        if (!_settings.LockEnabled) return;
+        _state.SetLocked(true);
+        SettingsForm.CloseOpen();   // an open Settings window is no way past the lock
     }
 
     private async void RevealHiddenChats()

@@ -47,6 +47,9 @@ internal sealed class SettingsForm : Form
     _open.Show(main.Visible ? main : null);
   }
 
+  /// <summary>Close the open window, if any.</summary>
+  internal static void CloseOpen() => _open?.Close();
+
   /// <summary>Rebuild the open window, remembering the open tab.</summary>
   internal static void Reopen(MainForm main, VeilSettings settings)
   {

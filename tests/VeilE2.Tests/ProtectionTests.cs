@@ -136,9 +136,12 @@ public class ProtectionTests
         Harness.Until(() => !app.State.Locked);
         app.Call("RevealHiddenChats");
         Harness.Until(() => app.State.HiddenChatsRevealed);
+        app.Key(Keys.Control | Keys.Oemcomma);
+        Assert.NotNull(App.Open<SettingsForm>());
         app.Call("OnSessionSwitch", null!, new Microsoft.Win32.SessionSwitchEventArgs(Microsoft.Win32.SessionSwitchReason.SessionLock));
         Harness.Until(() => app.State.Locked);
         Assert.False(app.State.HiddenChatsRevealed);
+        Assert.Null(App.Open<SettingsForm>());
     }
 
     [Fact]
