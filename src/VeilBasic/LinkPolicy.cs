@@ -8,8 +8,9 @@ internal static class LinkPolicy
         => Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps && u.IsDefaultPort
            && string.Equals(u.Host, "web.whatsapp.com", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>A navigation of the page: WhatsApp and about:blank stay, other web pages go to the browser, the rest
-    /// (file:, javascript:, data: and the like) go nowhere. A frame inside WhatsApp's page loads where it is.</summary>
+    /// <summary>A navigation of the page: WhatsApp and about:blank stay, other web pages go to the browser and mail links
+    /// to the mail program, the rest (file:, javascript:, data: and the like) go nowhere. A frame inside WhatsApp's page
+    /// loads where it is.</summary>
     public static LinkAction Navigation(string uri, bool mainFrame)
     {
         if (IsWhatsApp(uri) || uri == "about:blank") return LinkAction.Allow;
@@ -17,7 +18,7 @@ internal static class LinkPolicy
         return mainFrame ? LinkAction.OpenInBrowser : LinkAction.Allow;
     }
 
-    /// <summary>A new window: a blob: of WhatsApp's is a file to save, a web page goes to the browser, nothing else opens.</summary>
+    /// <summary>A new window: a blob: of WhatsApp's is a file to save, a web page or a mail link goes out, nothing else opens.</summary>
     public static LinkAction NewWindow(string uri)
     {
         if (uri.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && IsWhatsApp(uri.Substring(5))) return LinkAction.SaveFile;
@@ -25,5 +26,6 @@ internal static class LinkPolicy
     }
 
     private static bool IsWeb(string uri)
-        => Uri.TryCreate(uri, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp);
+        => Uri.TryCreate(uri, UriKind.Absolute, out var u)
+           && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeMailto);
 }

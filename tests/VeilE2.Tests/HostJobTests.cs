@@ -97,7 +97,8 @@ public class HostJobTests
         h.Start();
         h.Core.Navigate("https://example.com/a");
         h.Core.RequestNewWindow("blob:https://web.whatsapp.com/1234");
-        Harness.Until(() => Harness.Opened().Contains("https://example.com/a"));
+        h.Core.RequestNewWindow("mailto:someone@example.com");
+        Harness.Until(() => Harness.Opened().Contains("https://example.com/a") && Harness.Opened().Contains("mailto:someone@example.com"));
         Assert.Equal(Harness.WhatsApp, h.Core.Source);
         Assert.Contains(h.Core.ExecutedScripts, s => s.Contains("a.href = \"blob:https://web.whatsapp.com/1234\""));
 

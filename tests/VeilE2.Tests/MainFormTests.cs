@@ -161,9 +161,9 @@ public class MainFormTests
         Harness.Until(() => app.Toast.StartsWith("Saved to Veil E2 Show in folder"));
         app.Post(new { type = "pdf-ask" });
         Assert.Equal("Opening the document…", app.Toast);
-        app.Core.DeliverDownload("doc.pdf", "application/pdf", [1]);
+        app.Core.DeliverDownload("say \"hi\".pdf", "application/pdf", [1]);
         Harness.Until(() => app.Core.ExecutedScripts.Contains("window.__veilDesk && window.__veilDesk.closeDocViewer()"));
-        Harness.Until(() => Harness.Opened().Split('\n').Any(p => p.EndsWith("doc.pdf") && File.Exists(p)));
+        Harness.Until(() => Harness.Opened().Split('\n').Any(p => p.EndsWith("say \"hi\".pdf") && File.Exists(p)));
         app.Post(new { type = "pdf-fail" });
         Assert.Equal("The document couldn't be opened", app.Toast);
     }
