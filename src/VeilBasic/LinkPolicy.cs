@@ -14,7 +14,7 @@ internal static class LinkPolicy
     public static LinkAction Navigation(string uri, bool mainFrame)
     {
         if (IsWhatsApp(uri) || uri == "about:blank") return LinkAction.Allow;
-        if (!IsWeb(uri)) return LinkAction.Ignore;
+        if (!IsWebOrMail(uri)) return LinkAction.Ignore;
         return mainFrame ? LinkAction.OpenInBrowser : LinkAction.Allow;
     }
 
@@ -22,10 +22,10 @@ internal static class LinkPolicy
     public static LinkAction NewWindow(string uri)
     {
         if (uri.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && IsWhatsApp(uri.Substring(5))) return LinkAction.SaveFile;
-        return IsWeb(uri) ? LinkAction.OpenInBrowser : LinkAction.Ignore;
+        return IsWebOrMail(uri) ? LinkAction.OpenInBrowser : LinkAction.Ignore;
     }
 
-    private static bool IsWeb(string uri)
+    private static bool IsWebOrMail(string uri)
         => Uri.TryCreate(uri, UriKind.Absolute, out var u)
            && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeMailto);
 }
