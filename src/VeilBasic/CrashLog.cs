@@ -16,7 +16,7 @@ internal static class CrashLog
             lock (Gate)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                File.AppendAllText(FilePath, $"{DateTime.Now:u} {Program.Product.Version} {e}\n\n");
+                File.AppendAllText(FilePath, $"{DateTime.UtcNow:u} {Program.Product.Version} {e}\n\n");
             }
         }
         catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }

@@ -60,7 +60,7 @@ internal static class L
         }
         if (c is ComboBox box)
             for (int i = 0; i < box.Items.Count; i++)
-                if (box.Items[i] is string item && T(item) != item) box.Items[i] = T(item);
+                if (box.Items[i] is string item && T(Back(item)) != item) box.Items[i] = T(Back(item));
         foreach (Control child in c.Controls) Translate(child);
     }
 

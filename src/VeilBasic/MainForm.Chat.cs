@@ -110,6 +110,7 @@ internal sealed partial class MainForm
         foreach (var m in due)
         {
             m.Notified = true;
+            _notificationId = null;   // a click on this one opens no earlier chat notification
             ShowNotification("Scheduled message", m.Label.Length > 0 ? m.Label : L.T("Press send to deliver it"));
             _web.Open(Phone.ChatUrl(m.Phone, m.Text));
         }
@@ -165,6 +166,7 @@ internal sealed partial class MainForm
             case "quick-replies":
                 var menu = new ContextMenuStrip();
                 menu.Items.AddRange(QuickReplyItems());
+                menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
                 menu.Show(Cursor.Position);
                 break;
             case "schedule": Schedule(); break;

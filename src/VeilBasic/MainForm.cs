@@ -121,7 +121,9 @@ internal sealed partial class MainForm : Form
                 g.FillEllipse(Brushes.Firebrick, r);
                 g.DrawString(text, font, Brushes.White, r.X + 1, r.Y);
             }
-            Icon = Icon.FromHandle(bitmap.GetHicon());
+            var handle = bitmap.GetHicon();   // FromHandle's icon never frees it: keep a copy that owns its own
+            using (var drawn = Icon.FromHandle(handle)) Icon = (Icon)drawn.Clone();
+            ValnovikNative.DestroyIcon(handle);
         }
         if (!ReferenceEquals(old, _icon)) old?.Dispose();
     }

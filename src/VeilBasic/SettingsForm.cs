@@ -98,11 +98,12 @@ internal sealed class SettingsForm : Form
   private TabPage PrivacyPage()
   {
     var page = NewTab("Privacy", out var panel);
-    panel.Controls.Add(Check("Privacy Blur", _s.PrivacyEnabled, v =>
+    var privacyRow = Check("Privacy Blur", _s.PrivacyEnabled, v =>
     {
       _s.PrivacyEnabled = v;
       Changed();
-    }, "Blur what people around you could read on your screen. Ctrl+Shift+P toggles it anywhere in Veil E2."));
+    }, "Blur what people around you could read on your screen. Ctrl+Shift+P toggles it anywhere in Veil E2.");
+    panel.Controls.Add(privacyRow);
 
     panel.Controls.Add(Heading("Preset"));
     var presetBox = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 4) };
@@ -139,6 +140,7 @@ internal sealed class SettingsForm : Form
       foreach (var (id, box) in catChecks)
         box.Checked = _s.PrivacyEnabled && BlurCategories.Clean(_s.Categories).Contains(id);
       presetNote.Text = Presets.Summary(Presets.Active(_s.PrivacyEnabled, _s.Categories));
+      FindCheck(privacyRow).Checked = _s.PrivacyEnabled;
       refreshing = false;
     }
 
@@ -149,11 +151,12 @@ internal sealed class SettingsForm : Form
       {
         if (refreshing) return;
         var current = BlurCategories.Clean(_s.Categories);
+        if (!_s.PrivacyEnabled) current.Clear();   // every box showed unticked
         if (on && !current.Contains(id)) current.Add(id);
         if (!on) current.Remove(id);
         _s.Categories = BlurCategories.Clean(current);
         if (on) _s.PrivacyEnabled = true;
-        presetNote.Text = Presets.Summary(Presets.Active(_s.PrivacyEnabled, _s.Categories));
+        RefreshPresetState();
         Changed();
       }, detail);
       catChecks.Add((id, FindCheck(box)));
@@ -279,9 +282,9 @@ internal sealed class SettingsForm : Form
     var loginRow = Check("Open Veil E2 when I sign in to Windows", login, on =>
     {
       var error = LoginItem.Set(on);
+      if (loginBox != null) loginBox.Checked = LoginItem.IsEnabled();   // before the error, which a reset would clear
       loginError.Text = error ?? "";
       loginError.Visible = error != null;
-      if (loginBox != null) loginBox.Checked = LoginItem.IsEnabled();
     });
     loginBox = FindCheck(loginRow);
     panel.Controls.Add(loginRow);
@@ -533,8 +536,10 @@ internal sealed class SettingsForm : Form
       v => { _s.BubbleInColor = v; _s.ThemePreset = "custom"; Changed(); }));
 
     panel.Controls.Add(Heading("Chat wallpaper"));
-    panel.Controls.Add(Choice("Wallpaper",
-      new[] { "default", "gradient", "solid", "image" },
+    var kinds = new[] { "default", "gradient", "solid", "image" };
+    Control wallpaper = null;
+    panel.Controls.Add(wallpaper = Choice("Wallpaper",
+      kinds,
       k => k switch
       {
         "gradient" => "Gradient",
@@ -545,7 +550,12 @@ internal sealed class SettingsForm : Form
       _s.WallpaperKind,
       v =>
       {
-        if (v == "image" && !File.Exists(Wallpaper.FilePath) && !PickPicture()) return;
+        if (v == "image" && !File.Exists(Wallpaper.FilePath) && !PickPicture())
+        {
+          // Back to the kind still in use; choosing it again is harmless.
+          ((ComboBox)wallpaper.Controls[0].Controls[1]).SelectedIndex = Math.Max(0, Array.IndexOf(kinds, _s.WallpaperKind));
+          return;
+        }
         _s.WallpaperKind = v;
         Changed();
       }));

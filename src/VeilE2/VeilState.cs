@@ -197,6 +197,7 @@ public sealed class PrivacyState
         }
         else
         {
+            Clear = false;
             _settings.PrivacyEnabled = false;
         }
         Raise();
@@ -223,6 +224,7 @@ public sealed class PrivacyState
         // its result is Custom and the blur must show it, not just store it.
         if (!_settings.PrivacyEnabled)
         {
+            now.Clear();   // every box showed unticked
             if (!now.Contains(id)) now.Add(id);
             _settings.PrivacyEnabled = true;
         }

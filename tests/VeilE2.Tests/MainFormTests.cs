@@ -125,6 +125,18 @@ public class MainFormTests
     }
 
     [Fact]
+    public void Settings_presets_and_categories_show_the_blur_as_it_is()
+    {
+        using var app = new App();
+        SettingsForm.ShowFor(app.Main, app.Settings, "Privacy");
+        CheckBox Box(string text) => App.All(App.Open<SettingsForm>()!).OfType<CheckBox>().Single(c => c.Text == text);
+        App.All(App.Open<SettingsForm>()!).OfType<Button>().Single(b => b.Text == "Off").PerformClick();
+        Assert.False(Box("Privacy Blur").Checked);
+        Box("Typing").Checked = true;   // every box showed unticked: only this one is blurred
+        Assert.Equal(("typing", true), (string.Join(",", app.Settings.Categories), Box("Privacy Blur").Checked));
+    }
+
+    [Fact]
     public void Closing_follows_close_behavior_and_quit_always_quits()
     {
         using var app = new App();
@@ -236,6 +248,12 @@ public class MainFormTests
             Assert.Equal("الحماية", Tab());
             Choose("English");
             Assert.Equal((RightToLeft.No, "Protection", RightToLeft.No, "Privacy"), (Settings().RightToLeft, Tab(), app.Main.RightToLeft, app.Main.MainMenuStrip.Items[0].Text));
+            var box = new ComboBox { Items = { "Picture" } };
+            L.Language = "ar";
+            L.Translate(box);
+            L.Language = "en";
+            L.Translate(box);
+            Assert.Equal("Picture", box.Items[0]);
         }
         finally { L.Language = "en"; }
     }

@@ -61,11 +61,11 @@ public class PrivacyStateTests
         Assert.True(s.PrivacyEnabled);
 
         state.ApplyPreset("off");
-        state.TapCategory("typing");   // from Off, a tap turns the blur on with that category added
-        Assert.True(s.PrivacyEnabled && state.IsBlurring("typing"));
-        state.TapCategory("typing");
-        Assert.Equal("Strict", state.PillText);
+        state.TapCategory("typing");   // from Off, a tap turns the blur on with that category alone
+        Assert.True(s.PrivacyEnabled && state.IsBlurring("typing") && !state.IsBlurring("names"));
         state.TapCategory("media");
+        state.TapCategory("typing");
+        Assert.Equal(["media"], s.Categories);
         Assert.Equal(("Custom", "Your own choice of what is blurred"), (state.PillText, state.Summary));
         state.ApplyPreset("balanced");
         Assert.Equal(PrivacyState.BlurSummary, state.Summary);

@@ -51,6 +51,7 @@ internal sealed class ToastBar : Panel
         Restyle();
         ValnovikTheme.Changed += OnThemeChanged;
         Disposed += (_, _) => ValnovikTheme.Changed -= OnThemeChanged;
+        Disposed += (_, _) => _timer.Dispose();
     }
 
     private void OnThemeChanged(object? sender, EventArgs e)

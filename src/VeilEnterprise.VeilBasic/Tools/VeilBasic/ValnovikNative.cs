@@ -32,6 +32,8 @@ public static class ValnovikNative
 
     public static bool UnregisterHotKey(IntPtr hWnd, int id) => Try(() => User32.UnregisterHotKey(hWnd, id));
 
+    public static bool DestroyIcon(IntPtr hIcon) => Try(() => User32.DestroyIcon(hIcon));
+
     /// <summary>How long the user has not touched the keyboard or mouse, or null where Windows can't say.</summary>
     public static uint? IdleMilliseconds()
     {
@@ -62,5 +64,6 @@ public static class ValnovikNative
         [DllImport("user32.dll", SetLastError = true)] internal static extern bool RegisterHotKey(IntPtr hWnd, int id, uint modifiers, uint vk);
         [DllImport("user32.dll", SetLastError = true)] internal static extern bool UnregisterHotKey(IntPtr hWnd, int id);
         [DllImport("user32.dll")] internal static extern bool GetLastInputInfo(ref LastInputInfo info);
+        [DllImport("user32.dll")] internal static extern bool DestroyIcon(IntPtr hIcon);
     }
 }

@@ -187,6 +187,7 @@ internal sealed class CoverPanel : Panel
         Restyle();
         ValnovikTheme.Changed += OnThemeChanged;
         Disposed += (_, _) => ValnovikTheme.Changed -= OnThemeChanged;
+        Disposed += (_, _) => _slowTimer?.Dispose();
 
         // A grid so the block is centred on whatever size this panel is.
         TableLayoutPanel sheet = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
