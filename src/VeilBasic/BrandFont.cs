@@ -12,7 +12,7 @@ namespace VeilBasic;
 internal static class BrandFont
 {
     private static readonly Dictionary<string, FontFamily> Families = new(StringComparer.Ordinal);
-    private static readonly Dictionary<(float pt, int weight, FontStyle extra), Font?> Cache = new();
+    private static readonly Dictionary<(float pt, int weight, FontStyle synth), Font?> Cache = new();
 
     [DllImport("gdi32.dll", CharSet = CharSet.Unicode)]
     private static extern int AddFontResourceEx(string path, uint flags, IntPtr reserved);

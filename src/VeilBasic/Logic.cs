@@ -14,7 +14,7 @@ public static class NotificationText
     public const string FallbackTitle = "WhatsApp";
     public const int MaxTitleLength = 60;
 
-    public static (string Title, string Body2) For(string? level, string? sender, string? message, bool hiddenChat)
+    public static (string Title, string Body) For(string? level, string? sender, string? message, bool hiddenChat)
     {
         // A hidden chat and the hidden level give the same generic notification, so its shape can't tell which chat it came from.
         if (hiddenChat || NotificationLevels.Normalize(level) == NotificationLevels.Hidden)

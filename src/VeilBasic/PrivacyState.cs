@@ -203,7 +203,7 @@ public sealed class PrivacyState
         Raise();
     }
 
-    /// <summary>Turns a preset off or onto its categories, which is what the Room 5 dropdown does.</summary>
+    /// <summary>Turns a preset off or onto its categories, which is what the privacy menu's presets do.</summary>
     public void ApplyPreset(string preset)
     {
         if (preset == "off") _settings.PrivacyEnabled = false;
@@ -216,7 +216,7 @@ public sealed class PrivacyState
         Raise();
     }
 
-    /// <summary>A checkbox in the Room 5 category list. Ticking any box asks for Custom.</summary>
+    /// <summary>A checkbox in the privacy menu's category list. Ticking any box asks for Custom.</summary>
     public void TapCategory(string id)
     {
         List<string> now = BlurCategories.Clean(_settings.Categories);
@@ -262,9 +262,9 @@ public sealed class PrivacyState
         : "Blur off";
 
     /// <summary>Which preset the user has effectively chosen, for the menu and the preset strip.</summary>
-    public string Summary => Summary_();
+    public string Summary => PresetSummary();
 
-    /// <summary>The text of the Room 5 item that reveals everything until told otherwise.</summary>
+    /// <summary>The text of the privacy menu item that reveals everything until told otherwise.</summary>
     public string ClearItemText => !Clear ? "Show everything" : "Blur everything again";
 
     public bool ClearItemEnabled => _settings.PrivacyEnabled;
@@ -342,7 +342,7 @@ public sealed class PrivacyState
         }
     }
 
-    // -- Room 5, what the window writes back ---------------------------
+    // -- The privacy menu, what the window writes back ------------------
 
     /// <summary>
     /// What the panel shows for the summary and highlights in the list: which preset
@@ -352,7 +352,7 @@ public sealed class PrivacyState
 
     private string PresetText() => Presets.Active(true, _settings.Categories) is { } active && active != "custom" ? Presets.Title(active) : "Custom";
 
-    private string Summary_() => Clear
+    private string PresetSummary() => Clear
         ? "Showing everything until you click the eye again or close the window"
         : Presets.Summary(Presets.Active(_settings.PrivacyEnabled, _settings.Categories));
 }

@@ -438,7 +438,7 @@ internal sealed class SettingsForm : Form
       else if (on && !await Hello.VerifyAsync(this, "Turn on App Lock"))
         on = false;
       _s.LockEnabled = on;
-      if (!on) { var lockBox = FindLock(); if (lockBox != null && lockBox.Checked) lockBox.Checked = false; }
+      if (!on && _lockBox != null && _lockBox.Checked) _lockBox.Checked = false;
       Changed();
     }, "Face, fingerprint or PIN: nobody else can open your chats.");
     _lockBox = FindCheck(lockRow);
@@ -495,9 +495,7 @@ internal sealed class SettingsForm : Form
 
   private CheckBox _lockBox;
 
-  private CheckBox FindLock() => _lockBox;
-
-  /// <summary>"Ctrl+Alt+H" -> the Win32 flags Hotkey uses.</summary>
+  /// <summary>"Ctrl+Alt+H" -> the Win32 flags RegisterHotKey uses.</summary>
   private static bool TryParseShortcut(string text, out uint mods, out uint vk)
   {
     mods = 0;
@@ -745,15 +743,15 @@ internal sealed class SettingsForm : Form
 
   private void Changed() => _main.SettingsChangedByUser();
 
-  private static TabPage NewTab(string title, out FlowLayoutPanel page)
+  private static TabPage NewTab(string title, out FlowLayoutPanel panel)
   {
     var tab = new TabPage(title) { UseVisualStyleBackColor = true, Padding = Padding.Empty };
-    page = new FlowLayoutPanel
+    panel = new FlowLayoutPanel
     {
       Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true,
       Padding = new Padding(20, 16, 20, 12)
     };
-    tab.Controls.Add(page);
+    tab.Controls.Add(panel);
     return tab;
   }
 

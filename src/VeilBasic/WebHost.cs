@@ -263,7 +263,7 @@ namespace VeilBasic
             s.AreDevToolsEnabled = false;
             s.AreHostObjectsAllowed = false;
             s.IsStatusBarEnabled = false;
-            s.IsZoomControlEnabled = false;          // VeilE2 owns zoom (LC + shortcut)
+            s.IsZoomControlEnabled = false;          // VeilE2 owns zoom (Settings + shortcuts)
             s.AreBrowserAcceleratorKeysEnabled = false;
             s.IsBuiltInErrorPageEnabled = false;
             s.AreDefaultContextMenusEnabled = true;

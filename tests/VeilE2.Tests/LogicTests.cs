@@ -24,7 +24,7 @@ public class LogicTests
         Assert.Equal("\u2068سارة\u2069", NotificationText.Title("سارة"));
         Assert.Equal("\u2068سارة\u2069", Bidi.Isolate("\u2068سارة\u2069"));
         Assert.Equal("Sara", Bidi.Isolate("Sara"));
-        Assert.Equal(200, NotificationText.For("full", "A", new string('x', 300), false).Body2.Length);
+        Assert.Equal(200, NotificationText.For("full", "A", new string('x', 300), false).Body.Length);
     }
 
     [Fact]
