@@ -206,7 +206,7 @@ public sealed class PrivacyState
     /// <summary>Turns a preset off or onto its categories, which is what the privacy menu's presets do.</summary>
     public void ApplyPreset(string preset)
     {
-        if (preset == "off") _settings.PrivacyEnabled = false;
+        if (preset == Presets.Off) _settings.PrivacyEnabled = false;
         else
         {
             _settings.Categories = Presets.Categories(preset);

@@ -120,7 +120,7 @@ internal sealed class SettingsForm : Form
       };
       button.Click += (_, _) =>
       {
-        if (id == "off") _s.PrivacyEnabled = false;
+        if (id == Presets.Off) _s.PrivacyEnabled = false;
         else
         {
           _s.Categories = Presets.Categories(id);
@@ -395,7 +395,7 @@ internal sealed class SettingsForm : Form
 
     panel.Controls.Add(Heading("About"));
     panel.Controls.Add(Note($"Version {Program.Product.Version}  ·  Connects to web.whatsapp.com  ·  " +
-      "Not affiliated with WhatsApp or Meta."));
+      VeilProduct.NotAffiliated));
     return page;
   }
 
@@ -503,10 +503,10 @@ internal sealed class SettingsForm : Form
     foreach (var part in text.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0))
     {
       var key = part.ToUpperInvariant();
-      if (key is "CTRL" or "CONTROL") mods |= 2;
-      else if (key == "ALT") mods |= 1;
-      else if (key == "SHIFT") mods |= 4;
-      else if (key is "WIN" or "WINDOWS") mods |= 8;
+      if (key is "CTRL" or "CONTROL") mods |= Keyboard.Ctrl;
+      else if (key == "ALT") mods |= Keyboard.Alt;
+      else if (key == "SHIFT") mods |= Keyboard.Shift;
+      else if (key is "WIN" or "WINDOWS") mods |= Keyboard.Win;
       else if (key.Length == 1 && char.IsAsciiLetterOrDigit(key[0])) vk = key[0];
       else if (key.StartsWith('F') && int.TryParse(key[1..], out var number) && number is >= 1 and <= 24)
         vk = (uint)(0x70 + number - 1);

@@ -27,12 +27,12 @@ public sealed class VeilSettings
     public static readonly string[] QuickAr = ["أنا في الطريق!", "سأعاود الاتصال بك بعد قليل.", "شكرًا لك!"];
 
     public bool PrivacyEnabled { get; set; } = true;
-    public List<string> Categories { get; set; } = Presets.Categories("strict");
+    public List<string> Categories { get; set; } = Presets.Categories(Presets.Strict);
     public double BlurStrength { get; set; } = 8;
     public bool RevealOnHover { get; set; } = true;
     public double HoverDelay { get; set; } = 150;
     public bool Animations { get; set; } = true;
-    public string PeekKey { get; set; } = "control";
+    public string PeekKey { get; set; } = PeekKeys.Control;
     public string CustomCss { get; set; } = "";
     public bool ShieldOnDeactivate { get; set; } = true;
     public bool ShieldOnMouseExit { get; set; }
@@ -48,8 +48,8 @@ public sealed class VeilSettings
     public bool PanicEnabled { get; set; } = true;
     public uint PanicModifiers { get; set; } = 7;
     public uint PanicKey { get; set; } = 86;
-    public string PanicAction { get; set; } = "cover";
-    public string NotificationContent { get; set; } = "senderOnly";
+    public string PanicAction { get; set; } = PanicActions.Cover;
+    public string NotificationContent { get; set; } = NotificationLevels.SenderOnly;
     public DateTime? NotificationsPausedUntil { get; set; }
     public string ThemePreset { get; set; } = "whatsapp";
     /// <summary>#RRGGBB override of the WhatsApp green, ignored unless valid.</summary>
@@ -63,7 +63,7 @@ public sealed class VeilSettings
     public string BubbleInColor { get; set; } = "";
     public string FontChoice { get; set; } = "default";
     public string CustomFontName { get; set; } = "";
-    public List<string> QuickReplies { get; set; } = ["On my way!", "I'll call you back shortly.", "Thank you!"];
+    public List<string> QuickReplies { get; set; } = [.. QuickEn];
     public List<string> HiddenChatHashes { get; set; } = [];
     public string HiddenChatSalt { get; set; } = "";
     public List<ScheduledMessage> ScheduledMessages { get; set; } = [];

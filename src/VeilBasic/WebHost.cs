@@ -331,7 +331,7 @@ namespace VeilBasic
             if (_state.Load != LoadState.Ready && !quiet)
                 _state.SetLoad(LoadState.Loading);
             LangCookie();
-            try { _core.Navigate("https://web.whatsapp.com/"); }
+            try { _core.Navigate(PrivacyScripts.HomeUrl); }
             catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidOperationException or ArgumentException)
             {
                 _state.SetLoad(LoadState.Offline, "Veil E2 can't reach WhatsApp. Check that this PC is online.");
@@ -366,16 +366,15 @@ namespace VeilBasic
         }
 
         public void ClickNotification(string id) => Script(PrivacyScripts.ClickNotification(id));
-        public void SaveFocus() => Script("window.__veil && window.__veil.saveFocus()");
-        public void RestoreFocus() => Script("window.__veil && window.__veil.restoreFocus()");
+        public void SaveFocus() => Script(PrivacyScripts.SaveFocus);
+        public void RestoreFocus() => Script(PrivacyScripts.RestoreFocus);
 
         public async Task<string> DiagnosticsAsync()
         {
             if (_core is null) return null;
             try
             {
-                return ScriptResult.AsString(await _core.ExecuteScriptAsync(
-                    "window.__veil ? window.__veil.diagnostics() : null"));
+                return ScriptResult.AsString(await _core.ExecuteScriptAsync(PrivacyScripts.Diagnostics));
             }
             catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidOperationException or System.Threading.Tasks.TaskCanceledException) { return null; }
         }
@@ -456,8 +455,7 @@ namespace VeilBasic
             if (core is null) return null;
             try
             {
-                var raw = ScriptResult.AsString(await core.ExecuteScriptAsync(
-                    "window.__veil ? JSON.stringify(window.__veil.currentChat()) : null"));
+                var raw = ScriptResult.AsString(await core.ExecuteScriptAsync(PrivacyScripts.CurrentChat));
                 if (raw is null) return null;
                 using var doc = JsonDocument.Parse(raw);
                 var r = doc.RootElement;
@@ -520,8 +518,7 @@ namespace VeilBasic
             try
             {
                 // The page's origin and whether each of our globals is present.
-                var answer = await core.ExecuteScriptAsync(
-                    "[location.origin, typeof window.__veil, typeof window.__veilBridge].join(',')");
+                var answer = await core.ExecuteScriptAsync(PrivacyScripts.Probe);
                 var probe = PrivacyScripts.ParseProbe(answer);
                 // Any other origin is out of scope.
                 if (!probe.OnWhatsApp) return;
@@ -803,7 +800,7 @@ namespace VeilBasic
         // the user's Downloads.
         internal static string DownloadFolder(VeilSettings st)
             => st.DownloadFolder.Length > 0 && Directory.Exists(st.DownloadFolder)
-                ? st.DownloadFolder : Path.Combine(Native.DownloadsFolder(), "Veil E2");
+                ? st.DownloadFolder : Path.Combine(Native.DownloadsFolder(), VeilProduct.DownloadsSubfolder);
 
         // The folder's last name, or the whole path when it has none.
         private static string LeafName(string folder)
