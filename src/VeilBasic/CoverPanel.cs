@@ -351,8 +351,7 @@ internal sealed class CoverPanel : Panel
         _title.ForeColor = Look.SurfaceText;
         _message.ForeColor = Look.SurfaceSubtle;
         _note.ForeColor = Look.SurfaceSubtle;
-        Art art = _art;
-        art.Invalidate();
+        _art.Invalidate();
         foreach (Button b in new[] { _primary, _secondary }) { b.UseVisualStyleBackColor = true; b.FlatStyle = FlatStyle.Standard; }
         ValnovikTheme.StyleAccentButton(_primary);
     }

@@ -112,18 +112,17 @@ internal sealed class SettingsForm : Form
     var refreshing = false;
     foreach (var preset in Presets.All)
     {
-      var id = preset;
       var button = new Button
       {
-        Text = Presets.Title(id), AutoSize = true, Padding = new Padding(8, 2, 8, 2), UseMnemonic = false,
+        Text = Presets.Title(preset), AutoSize = true, Padding = new Padding(8, 2, 8, 2), UseMnemonic = false,
         Margin = new Padding(0, 0, 6, 0)
       };
       button.Click += (_, _) =>
       {
-        if (id == Presets.Off) _s.PrivacyEnabled = false;
+        if (preset == Presets.Off) _s.PrivacyEnabled = false;
         else
         {
-          _s.Categories = Presets.Categories(id);
+          _s.Categories = Presets.Categories(preset);
           _s.PrivacyEnabled = true;
         }
         RefreshPresetState();
@@ -222,18 +221,17 @@ internal sealed class SettingsForm : Form
     foreach (var (caption, hours) in new[]
              { ("1 hour", 1.0), ("4 hours", 4.0), ("Until tomorrow", -1.0), ("Turn off", 0.0) })
     {
-      var captured = hours;
       var button = new Button
       {
         Text = caption, AutoSize = true, Padding = new Padding(6, 1, 6, 1), UseMnemonic = false
       };
       button.Click += (_, _) =>
       {
-        DateTime? until = captured switch
+        DateTime? until = hours switch
         {
           0 => null,
           < 0 => DateTime.Today.AddDays(1).AddHours(8),
-          _ => DateTime.Now.AddHours(captured)
+          _ => DateTime.Now.AddHours(hours)
         };
         _s.NotificationsPausedUntil = until;
         RefreshDnd();
@@ -814,8 +812,7 @@ internal sealed class SettingsForm : Form
       { Text = label, AutoSize = false, Width = 120, Height = 26, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false });
     var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
     foreach (var id in ids) box.Items.Add(title(id));
-    var index = Math.Max(0, ids.ToList().IndexOf(value));
-    box.SelectedIndex = index;
+    box.SelectedIndex = Math.Max(0, ids.ToList().IndexOf(value));
     box.SelectedIndexChanged += (_, _) => set(ids[box.SelectedIndex]);
     row.Controls.Add(box);
     frame.Controls.Add(row);

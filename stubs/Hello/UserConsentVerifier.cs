@@ -20,7 +20,7 @@ public static class UserConsentVerifier
 
     public static Task<UserConsentVerificationResult> RequestVerificationAsync(string message)
     {
-        if (Availability != UserConsentVerifierAvailability.Available) return Task.FromResult((UserConsentVerificationResult)(int)Availability);
+        if (Availability != UserConsentVerifierAvailability.Available) return Task.FromResult((UserConsentVerificationResult)Availability);
         return Task.FromResult(Answer?.Invoke() ?? (MessageBox.Show(message, "Windows Security", MessageBoxButtons.YesNo,
             MessageBoxIcon.Question) == DialogResult.Yes ? UserConsentVerificationResult.Verified : UserConsentVerificationResult.Canceled));
     }

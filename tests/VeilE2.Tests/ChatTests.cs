@@ -1,5 +1,3 @@
-using Windows.Security.Credentials.UI;
-
 namespace VeilE2.Tests;
 
 /// <summary>Notifications, the chat tools and the accounts in the main window.</summary>

@@ -100,7 +100,7 @@ public class E2JobTests
         h.Web.E2LicenceState += (mode, days) => licence = (mode, days);
         h.Post(new { type = "e2-hide-state", list = true, chat = false, screen = true });
         h.Post(new { type = "e2-licence-state", mode = "trial", days = 2 });
-        Assert.Equal((true, false, (bool?)true), hide);
+        Assert.Equal((true, false, true), hide);
         Assert.Equal(("trial", 2), licence);
 
         const string LicenceReply = "window.SOLTEBEXLicence && window.SOLTEBEXLicence.reply(";

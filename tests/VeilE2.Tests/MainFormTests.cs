@@ -34,7 +34,7 @@ internal sealed class App : IDisposable
     public ToolStripMenuItem Menu(string text) =>
         Main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).First(i => i.Text == text);
     public static void Press(string button) => Harness.AnswerDialog(answer: d => All(d).OfType<Button>().First(b => b.Text == button).PerformClick());
-    public bool Key(Keys keys) { var m = new Message(); return (bool)Call("ProcessCmdKey", m, keys); }
+    public bool Key(Keys keys) => (bool)Call("ProcessCmdKey", new Message(), keys);
     public void Post(object message) => Core.DeliverWebMessage(Harness.WhatsApp, JsonSerializer.Serialize(message));
     public string Toast => All(Main).OfType<ToastBar>().Single() is { Visible: true } t ? string.Join(" ", All(t).OfType<Label>().Where(l => l.Visible).Select(l => l.Text)) : "";
     public CoverMode Cover => All(Main).OfType<CoverPanel>().Single().Mode;

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace VeilE2.Tests;
 
 // privacy.js, as embedded, keeps the places its settings go.
@@ -16,9 +14,8 @@ public class PageScriptsTests
     [Fact]
     public void The_document_start_scripts_carry_the_filled_in_privacy_layer()
     {
-        var settings = new VeilSettings();
         var scripts = PrivacyScripts.DocumentStartScripts(Resource("web.bridge.js"), Resource("web.privacy.js"),
-            Resource("web.privacy.css"), settings, "#123456");
+            Resource("web.privacy.css"), new VeilSettings(), "#123456");
         var privacy = scripts[2];
         Assert.DoesNotContain(PrivacyScripts.ConfigMarker, privacy);
         Assert.DoesNotContain(PrivacyScripts.CssMarker, privacy);

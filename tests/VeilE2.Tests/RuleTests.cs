@@ -38,7 +38,7 @@ public class RuleTests
 
         Assert.Equal((true, false), E2Contract.ParseHideState("\"{\\\"list\\\":true,\\\"chat\\\":false}\""));
         Assert.Null(E2Contract.ParseHideState("\"none\""));
-        Assert.Equal(((bool?)true, (bool?)false, (bool?)null),
+        Assert.Equal((true, false, null),
             (E2Contract.ParseChatOnScreen("\"yes\""), E2Contract.ParseChatOnScreen("\"no\""), E2Contract.ParseChatOnScreen("\"none\"")));
     }
 
