@@ -6,7 +6,7 @@ using Microsoft.Web.WebView2.WinForms;
 namespace VeilBasic;
 
 /// <summary>
-/// The Home Chat page talking to the shell. <see cref="Handle"/> is its boundary, and nothing in
+/// The E2 page scripts talking to the shell. <see cref="Handle"/> is its boundary, and nothing in
 /// here leaves the machine. Files go through the reply's short shared buffer; a PDF is printed
 /// from a hidden render of the conversation; translation runs on-device (TranslatorFiles.cs).
 /// E2Contract decides, this object only carries the decisions out.

@@ -175,7 +175,7 @@ namespace VeilBasic
         public event Action<string> PdfArrived;
         public event Action PdfFailed;
 
-        // The WebView2 environment - WebDownload reads the blob's bytes off it.
+        // The WebView2 environment - E2Bridge makes its hidden views and print settings from it.
         internal CoreWebView2Environment Environment { get; private set; }
 
         public event Action<string, string> Toast;
