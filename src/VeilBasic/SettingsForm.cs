@@ -98,8 +98,10 @@ internal sealed class SettingsForm : Form
   private TabPage PrivacyPage()
   {
     var page = NewTab("Privacy", out var panel);
+    var refreshing = false;
     var privacyRow = Check("Privacy Blur", _s.PrivacyEnabled, v =>
     {
+      if (refreshing) return;   // a preset or a category already saved the switch
       _s.PrivacyEnabled = v;
       Changed();
     }, "Blur what people around you could read on your screen. Ctrl+Shift+P toggles it anywhere in Veil E2.");
@@ -109,7 +111,6 @@ internal sealed class SettingsForm : Form
     var presetBox = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 4) };
     var presetNote = Note(Presets.Summary(Presets.Active(_s.PrivacyEnabled, _s.Categories)));
     var catChecks = new List<(string, CheckBox)>();
-    var refreshing = false;
     foreach (var preset in Presets.All)
     {
       var button = new Button
