@@ -143,6 +143,7 @@ internal sealed class SettingsForm : Form
       FindCheck(privacyRow).Checked = _s.PrivacyEnabled;
       refreshing = false;
     }
+    FindCheck(privacyRow).CheckedChanged += (_, _) => { if (!refreshing) RefreshPresetState(); };   // the switch, as Off does, shows the boxes as the blur is
 
     panel.Controls.Add(Heading("What is blurred"));
     foreach (var (id, caption, detail) in BlurCategories.All)

@@ -130,6 +130,10 @@ public class MainFormTests
         using var app = new App();
         SettingsForm.ShowFor(app.Main, app.Settings, "Privacy");
         CheckBox Box(string text) => App.All(App.Open<SettingsForm>()!).OfType<CheckBox>().Single(c => c.Text == text);
+        Box("Privacy Blur").Checked = false;   // the switch, as Off, shows every box unticked
+        Box("Names").Checked = false;
+        Box("Privacy Blur").Checked = true;
+        Assert.Equal((Presets.Strict, true), (Presets.Active(app.Settings.PrivacyEnabled, app.Settings.Categories), Box("Names").Checked));
         App.All(App.Open<SettingsForm>()!).OfType<Button>().Single(b => b.Text == "Off").PerformClick();
         Assert.False(Box("Privacy Blur").Checked);
         Box("Typing").Checked = true;   // every box showed unticked: only this one is blurred
